@@ -19,6 +19,17 @@ internal static class ClimbOutcome
 }
 
 /// <summary>
+/// What ClimbHistory.ConfirmActiveRunId did with a run id from the game.
+/// </summary>
+internal enum RunIdConfirmationResult
+{
+    NoChange,
+    Confirmed,
+    Conflict,
+    Resumed
+}
+
+/// <summary>
 /// Order fixes the sequence of members in serialized output.
 /// </summary>
 [DataContract]

@@ -181,8 +181,8 @@ namespace ClimbInfoTracker
             // shown only when no row exists.
             SetLocalizedText(_fellowEmpty,
                 ClimbLocalization.Get(FellowSummaries.Count == 0
-                    ? ClimbText.FellowPlayersEmpty
-                    : ClimbText.FellowPlayersNoMatches));
+                    ? ClimbText.NoFellowPlayers
+                    : ClimbText.NoMatchingPlayers));
             if (_fellowEmpty != null) _fellowEmpty.gameObject.SetActive(FellowRows.Count == 0);
             // Remember which scene these rows belong to. CaptureFellowPlayersBrowse refuses to
             // save state for rows from another scene.

@@ -12,7 +12,6 @@ namespace ClimbInfoTracker
     using TMPro;
     using HarmonyLib;
     using TerrainRandomiser;
-    using PEAKLib.Core;
     using Photon.Realtime;
     using Newtonsoft.Json;
     using Zorro.UI;
@@ -509,7 +508,7 @@ namespace ClimbInfoTracker
             ModalButtons.Clear();
             _modalInitialFocusIndex = 0;
             var deleteConfirmation = _modalKind == ModalKind.ConfirmDelete;
-            SetLocalizedText(_modalTitle, ClimbLocalization.Get(deleteConfirmation ? ClimbText.ConfirmDeletionTitle : ClimbText.ErrorTitle));
+            SetLocalizedText(_modalTitle, ClimbLocalization.Get(deleteConfirmation ? ClimbText.ConfirmDelete : ClimbText.DeleteFailedTitle));
             SetLocalizedText(_modalBody, deleteConfirmation
                 ? ClimbLocalization.Format(
                     ClimbText.DeleteConfirmation,
@@ -548,7 +547,7 @@ namespace ClimbInfoTracker
             // The confirmation dialog has Cancel and Confirm side by side, 102 either side of
             // centre. The error dialog has a single centred button. Cancel is added first, so
             // focus index 0 starts on it and not on the destructive action.
-            AddModalFooter(deleteConfirmation ? ClimbText.Cancel : ClimbText.ReturnFocus, deleteConfirmation ? -102f : 0f, CloseModalPage);
+            AddModalFooter(deleteConfirmation ? ClimbText.Cancel : ClimbText.Close, deleteConfirmation ? -102f : 0f, CloseModalPage);
             if (deleteConfirmation)
             {
                 AddModalFooter(ClimbText.Confirm, 102f, ConfirmBulkDelete);

@@ -94,6 +94,10 @@ internal static partial class ClimbHistoryUi
     /// </summary>
     private sealed class BrowseState
     {
+        /// <summary>
+        /// No snapshot taken yet.
+        /// </summary>
+        internal static BrowseState? Default => null;
         internal int SceneHandle { get; init; }
         internal string? AnchorRunId { get; init; }
         internal float AnchorOffset { get; init; }
@@ -156,6 +160,7 @@ internal static partial class ClimbHistoryUi
     /// </summary>
     private sealed class FellowBrowseState
     {
+        internal static FellowBrowseState? Default => null;
         internal int SceneHandle { get; init; }
         internal string? Anchor { get; init; }
         internal float Offset { get; init; }
@@ -193,6 +198,10 @@ internal static partial class ClimbHistoryUi
     /// </summary>
     private sealed class PlayerQueryContext
     {
+        /// <summary>
+        /// No player query running.
+        /// </summary>
+        internal static PlayerQueryContext? None => null;
         internal int SceneHandle { get; init; }
         internal string? Outcome { get; init; }
         internal MapSource Map { get; init; }
@@ -204,9 +213,11 @@ internal static partial class ClimbHistoryUi
     {
         None,
         ConfirmDelete,
-        DeleteFailed
+        DeleteFailed,
+        DeletePlayer
     }
 
+    private const string? FilterOutcomeAll = null;
     /// <summary>
     /// Null stands for no outcome filter; the other entries match the outcome strings that
     /// ClimbLocalization.GetOutcome accepts.

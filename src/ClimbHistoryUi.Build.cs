@@ -40,8 +40,8 @@ internal static partial class ClimbHistoryUi
         if (HasVariants.Contains(mapBiome.BiomeType) && !string.IsNullOrWhiteSpace(mapBiome.Variant))
             variantParts.Add(FormatVariantName(mapBiome.BiomeType, mapBiome.Variant));
 
-        if (mapBiome.BiomeType == Biome.BiomeType.Tomb && mapBiome.OpenTomb.HasValue)
-            variantParts.Add(ClimbLocalization.Get(mapBiome.OpenTomb.Value ? ClimbText.Open : ClimbText.Closed));
+        if (mapBiome.BiomeType == Biome.BiomeType.Mesa && mapBiome.OpenTomb.HasValue)
+            variantParts.Add(ClimbLocalization.Get(mapBiome.OpenTomb.Value ? ClimbText.TombOpen : ClimbText.TombClosed));
 
         // Variant and open/closed state go in one parenthesised suffix, e.g. "Name (Variant,
         // Open)".

@@ -426,7 +426,7 @@ internal static partial class ClimbHistoryUi
         SetLocalizedText(_summaryText, ClimbLocalization.Format(ClimbText.Summary, filteredRecords.Count, records.Count, summitCount));
         // No records at all shows the empty message. Records that all fail the filters show the
         // no-results message instead.
-        SetLocalizedText(_emptyText, ClimbLocalization.Get(records.Count == 0 ? ClimbText.Empty : ClimbText.NoFilterResults));
+        SetLocalizedText(_emptyText, ClimbLocalization.Get(records.Count == 0 ? ClimbText.Empty : ClimbText.NoMatchingRecords));
         RefreshFilterControls(filteredRecords);
         if (_openButton != null)
         {

@@ -594,10 +594,10 @@ internal static partial class ClimbHistoryUi
             _playerProfileAvatar.texture = _profileAvatarTexture;
             _playerProfileAvatar.gameObject.SetActive(_profileAvatarTexture != null);
         }
-        // A handle of -1 is kept as it is and chooses the custom-avatar text. Any other handle
+        // A handle of -1 is kept as it is and chooses the avatar-loading text. Any other handle
         // that gives no texture shows the no-avatar text.
         SetLocalizedText(_playerProfileAvatarText, ClimbLocalization.Get(
-            steamAvailable && _profileAvatarHandle == -1 ? ClimbText.CustomSteamAvatar : ClimbText.NoSteamAvatar));
+            steamAvailable && _profileAvatarHandle == -1 ? ClimbText.AvatarLoading : ClimbText.NoAvatar));
         if (_playerProfileAvatarText != null)
         {
             _playerProfileAvatarText.gameObject.SetActive(_profileAvatarTexture == null);

@@ -7,7 +7,6 @@ using UnityEngine;
 using UnityEngine.SceneManagement;
 using HarmonyLib;
 using Zorro.Core;
-using Zorro.Core.Editor;
 
 namespace ClimbInfoTracker
 {
