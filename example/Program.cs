@@ -149,12 +149,10 @@ internal static class Program
     }
 
     /// <summary>
-    /// The open pause menu, else the scene's GUI.
+    /// The pause menu's page in front, while the menu is open.
     /// </summary>
     private static Transform Screen =>
-        GameHost.PauseMenu != null && GameHost.PauseMenu.IsOpen
-            ? GameHost.PauseMenu.transform
-            : GUIManager.instance != null ? GUIManager.instance.transform : null;
+        GameHost.PauseMenu != null && GameHost.PauseMenu.IsOpen ? GameHost.PauseMenu.currentPage.transform : null;
 
     private static void LoadLevel(string[] a)
     {

@@ -163,7 +163,15 @@ public static partial class GameHost
 
     public static void SetLanguage(LocalizedText.Language language) => LocalizedText.SetLanguage(language);
 
-    public static void OpenPauseMenu() => PauseMenu.Open();
+    public static void OpenPauseMenu()
+    {
+        if (PauseMenu == null)
+        {
+            throw new InvalidOperationException("This scene has no pause menu.");
+        }
+
+        PauseMenu.Open();
+    }
 
     /// <summary>
     /// A terrain root as the game generates it: every variant of the biome as a child, only the

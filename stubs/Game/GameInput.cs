@@ -28,7 +28,8 @@ public static class GameInput
     }
 
     /// <summary>
-    /// Clicks the first visible, interactable button whose label is the given one.
+    /// Clicks the first visible, interactable button whose label is the given one. Moving the
+    /// focus onto it takes a frame, as it does for a player, before the click.
     /// </summary>
     public static bool Press(Transform root, string label)
     {
@@ -38,7 +39,12 @@ public static class GameInput
             return false;
         }
 
-        SelectObject(button.gameObject);
+        if (EventSystem.current != null && EventSystem.current.currentSelectedGameObject != button.gameObject)
+        {
+            SelectObject(button.gameObject);
+            Engine.RunFrame();
+        }
+
         button.onClick.Invoke();
         return true;
     }
