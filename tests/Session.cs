@@ -2,6 +2,8 @@ using System;
 using System.IO;
 using System.Linq;
 using BepInEx.Bootstrap;
+using Newtonsoft.Json;
+using Newtonsoft.Json.Converters;
 using Newtonsoft.Json.Linq;
 using UnityEngine;
 using Xunit;
@@ -32,6 +34,41 @@ internal sealed class Session : IDisposable
     }
 
     internal string Folder { get; }
+
+    /// <summary>
+    /// Writes a history file holding these records, to be read when the plug-in loads.
+    /// </summary>
+    internal static void Seed(params ClimbRecord[] records)
+    {
+        Directory.CreateDirectory(Path.GetDirectoryName(HistoryPath));
+        File.WriteAllText(HistoryPath, JsonConvert.SerializeObject(new ClimbHistoryData { Records = records.ToList() }, new StringEnumConverter()));
+    }
+
+    /// <summary>
+    /// A finished record that started the given minutes ago.
+    /// </summary>
+    internal static ClimbRecord Rec(string runId, string outcome, int minutesAgo, params ClimbPlayerInfo[] players) => new ClimbRecord
+    {
+        RunId = runId,
+        Outcome = outcome,
+        StartedAtUtc = DateTimeOffset.UtcNow.AddMinutes(-minutesAgo).ToString("O"),
+        Level = "Level_" + runId,
+        NetworkMode = players.Length > 0 ? "Multiplayer" : "Offline",
+        PhotonRoomName = players.Length > 0 ? "Room" : "",
+        OtherPlayers = players.ToList()
+    };
+
+    internal static ClimbPlayerInfo Steam(string id, string name) => new ClimbPlayerInfo { Platform = "Windows", PlatformUserId = id, DisplayName = name };
+
+    /// <summary>
+    /// Writes settings into the plug-in's config file before it loads, as a user edits it.
+    /// </summary>
+    internal static void Configure(string section, string key, string value)
+    {
+        string path = Path.Combine(Environment.CurrentDirectory, "BepInEx", "config", Plugin.Id + ".cfg");
+        Directory.CreateDirectory(Path.GetDirectoryName(path));
+        File.AppendAllText(path, $"[{section}]\n{key} = {value}\n");
+    }
 
     internal static string HistoryPath => Path.Combine(Application.persistentDataPath, "ClimbInfoTracker", "ClimbInfoTracker.json");
 
@@ -96,7 +133,7 @@ internal sealed class Session : IDisposable
     {
         Engine.Quit();
         // The game's process ends at quit, and its patches with it.
-        new HarmonyLib.Harmony(Plugin.Id).UnpatchSelf();
+        new HarmonyLib.Harmony(Plugin.Id).UnpatchAll(Plugin.Id);
         Environment.CurrentDirectory = _previousDirectory;
         Assert.Empty(Engine.Exceptions.ToList());
         try

@@ -26,6 +26,8 @@ public static partial class GameHost
     /// </summary>
     public static bool QuitRequested { get; private set; }
 
+    private static readonly Dictionary<GameObject, SegmentSpec> PendingSegments = new Dictionary<GameObject, SegmentSpec>();
+
     public static PauseMenuHandler PauseMenu => GUIManager.instance != null ? GUIManager.instance.pauseMenu : null;
 
     /// <summary>
@@ -35,6 +37,7 @@ public static partial class GameHost
     {
         Engine.Quit();
         ResetOnline();
+        PendingSegments.Clear();
         GameHandler.Clear();
         QuitRequested = false;
         Ascents.currentAscent = 0;
@@ -48,6 +51,7 @@ public static partial class GameHost
 
     public static void LoadTitle()
     {
+        Pll.Load(false);
         SceneManager.LoadScene(TitleScene, _ =>
         {
             GameObject canvas = CreateRect("MainMenuCanvas", null, new Vector2(1920f, 1080f));
@@ -62,6 +66,7 @@ public static partial class GameHost
     public static void LoadAirport()
     {
         SceneManager.LoadScene(AirportScene, _ => CreateGui());
+        Pll.Load(false);
     }
 
     /// <summary>
@@ -84,8 +89,18 @@ public static partial class GameHost
             {
                 var occurrence = new GameObject(spec.Biome + "_Occurrence");
                 occurrence.transform.SetParent(map.transform);
-                GameObject segment = BuildTerrain(spec, occurrence.transform, spec.Biome + "_Segment");
-                segment.SetActive(!generatedOnArrival);
+                GameObject segment = new GameObject(spec.Biome + "_Segment");
+                segment.transform.SetParent(occurrence.transform);
+                if (generatedOnArrival)
+                {
+                    segment.SetActive(false);
+                    PendingSegments[segment] = spec;
+                }
+                else
+                {
+                    BuildTerrain(spec, segment);
+                }
+
                 segments.Add(new MapHandler.MapSegment { biome = spec.Biome, segmentParent = segment });
             }
 
@@ -111,6 +126,8 @@ public static partial class GameHost
             {
                 Tfa.BuildRoute(map.transform);
             }
+
+            Pll.Load(generatedOnArrival);
         });
     }
 
@@ -131,7 +148,13 @@ public static partial class GameHost
         if (map != null)
         {
             map.currentSegment = Mathf.Clamp(segment, 0, map.segments.Length - 1);
-            map.segments[map.currentSegment].segmentParent.SetActive(true);
+            GameObject segmentParent = map.segments[map.currentSegment].segmentParent;
+            if (PendingSegments.Remove(segmentParent, out SegmentSpec pending))
+            {
+                BuildTerrain(pending, segmentParent);
+            }
+
+            segmentParent.SetActive(true);
             map.inNadir = map.segments[map.currentSegment].biome == Biome.BiomeType.Void;
             if (VoidBiome.instance != null)
             {
@@ -174,13 +197,11 @@ public static partial class GameHost
     }
 
     /// <summary>
-    /// A terrain root as the game generates it: every variant of the biome as a child, only the
-    /// chosen one active, and for the Mesa the tomb's entrance layouts (two openings when open).
+    /// A terrain as the game generates it: every variant of the biome as a child, only the chosen
+    /// one active, and for the Mesa the tomb's entrance layouts (two openings when open).
     /// </summary>
-    internal static GameObject BuildTerrain(SegmentSpec spec, Transform parent, string objectName)
+    internal static void BuildTerrain(SegmentSpec spec, GameObject root)
     {
-        var root = new GameObject(objectName);
-        root.transform.SetParent(parent);
         root.AddComponent<Biome>();
         var variants = new GameObject("Variants");
         variants.transform.SetParent(root.transform);
@@ -203,8 +224,6 @@ public static partial class GameHost
                 new GameObject("Entrance_" + i).transform.SetParent(layout.transform);
             }
         }
-
-        return root;
     }
 
     internal static void CreateGui()

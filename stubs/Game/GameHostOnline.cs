@@ -135,9 +135,17 @@ public static partial class GameHost
     {
         internal static bool Installed => Chainloader.PluginInfos.ContainsKey("af.pll.library");
 
+        /// <summary>
+        /// A PLL map is in play from its load until another scene loads.
+        /// </summary>
+        internal static void Load(bool pllMap)
+        {
+            PLLLibrary.CurrentSegmentId = Installed && pllMap ? 0 : null;
+        }
+
         internal static void Enter(int segment)
         {
-            if (Installed && MapHandler.Instance != null)
+            if (PLLLibrary.CurrentSegmentId != null)
             {
                 PLLLibrary.CurrentSegmentId = segment;
             }
@@ -180,7 +188,9 @@ public static partial class GameHost
             route.seed = Seed;
             for (int i = 0; i < Stages.Count; i++)
             {
-                GameObject terrain = BuildTerrain(Stages[i], routeObject.transform, "Stage_" + i);
+                var terrain = new GameObject("Stage_" + i);
+                terrain.transform.SetParent(routeObject.transform);
+                BuildTerrain(Stages[i], terrain);
                 route.stages.Add(new TfaStage
                 {
                     biome = Stages[i].Biome,
