@@ -118,6 +118,9 @@ internal static class Program
             case "pause":
                 GameHost.OpenPauseMenu();
                 break;
+            case "back":
+                GameHost.PauseMenu.GoBack();
+                break;
             case "press":
                 Report(GameInput.Press(Screen, rest), "no visible button " + rest);
                 break;
@@ -310,6 +313,6 @@ internal static class Program
   wait <seconds> | win | lose | leave | language <English|SimplifiedChinese|...>
   steam on|off | steam name <id> <name> | steam friend <id> <None|Friend|RequestRecipient|RequestInitiator|Blocked>
   steam avatar <id> <width> <height> | steam avatar <id> loading | steam overlay on|off|close
-  pause | screen | press <label> | type <text> | pick <dropdown label> <option> | select <label>
+  pause | back | screen | press <label> | type <text> | pick <dropdown label> <option> | select <label>
   history | quit";
 }
