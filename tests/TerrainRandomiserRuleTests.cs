@@ -11,7 +11,7 @@ namespace ClimbInfoTracker.Tests;
 
 public class TerrainRandomiserRuleTests
 {
-    private const string StartedAt = "2024-03-05T06:07:08.0000000+00:00";
+    private const string StartedAt = "2024-03-05T06:07:08.0000000+05:00";
 
     [Fact]
     public void CompressedSettingsDecompressToTheSameSettings()
