@@ -554,6 +554,17 @@ internal static partial class ClimbHistoryUi
             ApplyFont(detailsButton.Text);
         }
 
+        // Selecting a row's button scrolls the row into view, for controller navigation.
+        foreach (var button in new[] { deleteButton, detailsButton })
+        {
+            if (button != null)
+            {
+                var selection = button.GameObject.AddComponent<ClimbHistoryScrollSelection>();
+                selection.Scroll = _rowsScrollRect;
+                selection.Row = rowRect;
+            }
+        }
+
         return new RecordRowView(record.RunId, rowGo, deleteButton, detailsButton);
     }
 

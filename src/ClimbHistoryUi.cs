@@ -453,6 +453,8 @@ namespace ClimbInfoTracker
             ContentSizeFitter fitter = contentObject.GetComponent<ContentSizeFitter>();
             fitter.verticalFit = ContentSizeFitter.FitMode.PreferredSize;
             scrollRect.content = content;
+            // The scroll object is its own viewport, clipped by its RectMask2D.
+            scrollRect.viewport = scrollRoot.GetComponent<RectTransform>();
 
             return scrollRect;
         }

@@ -313,23 +313,17 @@ public class JobTests
     }
 
     [Fact]
-    public void Job19_SelectingARowScrollsItIntoViewAndReopeningKeepsThePlace()
+    public void Job19_SelectingARowScrollsItIntoViewAndReopeningKeepsFocusAndPlace()
     {
-        ClimbPlayerInfo[] players = Enumerable.Range(1, 12)
-            .Select(i => new ClimbPlayerInfo { Platform = "PlayStation", PlatformUserId = i.ToString(), DisplayName = "P" + i })
-            .ToArray();
-        using var session = new Session(() => Session.Seed(Session.Rec("1", "Summited", 5, players)));
+        using var session = new Session(() => Session.Seed(Enumerable.Range(1, 8).Select(i => Session.Rec(i.ToString(), "Failed", i)).ToArray()));
         Session.OpenRecords();
-        Session.Press("Fellow Players");
-        Button last = Session.Screen.GetComponentsInChildren<Button>().Last(button => button.name.EndsWith("PlayerRecords", StringComparison.Ordinal));
-        EventSystem.current.SetSelectedGameObject(last.gameObject);
-        ScrollRect scroll = Session.Screen.GetComponentInChildren<ScrollRect>();
-        float position = scroll.content.anchoredPosition.y;
-        Assert.True(position > 0f);
+        EventSystem.current.SetSelectedGameObject(
+            Session.Screen.GetComponentsInChildren<Button>().Where(button => button.name.EndsWith("Delete", StringComparison.Ordinal)).ElementAt(5).gameObject);
+        GameHost.PauseMenu.GoBack();
+        Session.Press("CLIMB RECORDS");
 
-        Session.Press("Back");
-        Session.Press("Fellow Players");
-        Assert.Equal(position, Session.Screen.GetComponentInChildren<ScrollRect>().content.anchoredPosition.y);
+        string screen = Session.ScreenText;
+        Assert.Contains("Level_6", screen.Substring(screen.IndexOf("*[Delete]", StringComparison.Ordinal) - 120));
     }
 
     private static string[] Values(JToken player) =>

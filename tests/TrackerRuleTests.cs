@@ -2,6 +2,8 @@ using System;
 using System.IO;
 using System.Linq;
 using UnityEngine;
+using UnityEngine.EventSystems;
+using UnityEngine.UI;
 using Xunit;
 
 namespace ClimbInfoTracker.Tests;
@@ -163,16 +165,22 @@ public class TrackerRuleTests
     }
 
     [Fact]
-    public void ClosingAndReopeningTheRecordsPageKeepsTheFocusedRow()
+    public void FellowPlayerRowsScrollIntoViewAndKeepTheirPlace()
     {
-        using var session = new Session(() => Session.Seed(Enumerable.Range(1, 8).Select(i => Session.Rec(i.ToString(), "Failed", i)).ToArray()));
+        ClimbPlayerInfo[] players = Enumerable.Range(1, 12)
+            .Select(i => new ClimbPlayerInfo { Platform = "PlayStation", PlatformUserId = i.ToString(), DisplayName = "P" + i })
+            .ToArray();
+        using var session = new Session(() => Session.Seed(Session.Rec("1", "Summited", 5, players)));
         Session.OpenRecords();
-        UnityEngine.EventSystems.EventSystem.current.SetSelectedGameObject(
-            Session.Screen.GetComponentsInChildren<UnityEngine.UI.Button>().Where(button => button.name.EndsWith("Delete", StringComparison.Ordinal)).ElementAt(5).gameObject);
-        GameHost.PauseMenu.GoBack();
-        Session.Press("CLIMB RECORDS");
+        Session.Press("Fellow Players");
+        Button last = Session.Screen.GetComponentsInChildren<Button>().Last(button => button.name.EndsWith("PlayerRecords", StringComparison.Ordinal));
+        EventSystem.current.SetSelectedGameObject(last.gameObject);
+        ScrollRect scroll = Session.Screen.GetComponentInChildren<ScrollRect>();
+        float position = scroll.content.anchoredPosition.y;
+        Assert.True(position > 0f);
 
-        string screen = Session.ScreenText;
-        Assert.Contains("Level_6", screen.Substring(screen.IndexOf("*[Delete]", StringComparison.Ordinal) - 120));
+        Session.Press("Back");
+        Session.Press("Fellow Players");
+        Assert.Equal(position, Session.Screen.GetComponentInChildren<ScrollRect>().content.anchoredPosition.y);
     }
 }

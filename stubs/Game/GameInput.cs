@@ -1,6 +1,7 @@
 // Acts as the player on the UI that is on screen, for the example host and the tests: reads the
-// visible texts and controls under a root in hierarchy order, presses buttons by label, types
-// into the search field, picks dropdown options through their popup and selects controls.
+// visible texts and controls under a root in hierarchy order (what a mask clips away is not
+// shown), presses buttons by label, types into the search field, picks dropdown options through
+// their popup and selects controls.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -21,7 +22,7 @@ public static class GameInput
         var lines = new List<string>();
         if (root != null && root.gameObject.activeInHierarchy)
         {
-            Collect(root, false, lines);
+            Collect(root, false, null, lines);
         }
 
         return lines;
@@ -116,7 +117,10 @@ public static class GameInput
         return true;
     }
 
-    private static void Collect(Transform node, bool insideControl, List<string> lines)
+    /// <summary>
+    /// Walks the visible objects; what a RectMask2D above clips away entirely is not on screen.
+    /// </summary>
+    private static void Collect(Transform node, bool insideControl, RectTransform clip, List<string> lines)
     {
         GameObject selected = EventSystem.current != null ? EventSystem.current.currentSelectedGameObject : null;
         string mark = selected != null && selected == node.gameObject ? "*" : "";
@@ -131,13 +135,30 @@ public static class GameInput
             lines.Add(Shown(text));
         }
 
+        if (node.GetComponent<RectMask2D>() != null && node is RectTransform mask)
+        {
+            clip = mask;
+        }
+
         foreach (Transform child in node.Children)
         {
-            if (child.gameObject.activeInHierarchy)
+            if (child.gameObject.activeInHierarchy && !ClippedAway(child, clip))
             {
-                Collect(child, insideControl, lines);
+                Collect(child, insideControl, clip, lines);
             }
         }
+    }
+
+    private static bool ClippedAway(Transform child, RectTransform clip)
+    {
+        if (clip == null || child is not RectTransform)
+        {
+            return false;
+        }
+
+        Bounds bounds = RectTransformUtility.CalculateRelativeRectTransformBounds(clip, child);
+        Rect area = clip.rect;
+        return bounds.max.y <= area.yMin || bounds.min.y >= area.yMax || bounds.max.x <= area.xMin || bounds.min.x >= area.xMax;
     }
 
     private static string Describe(Transform node)
