@@ -16,20 +16,20 @@ namespace BepInEx.Configuration
             Description = description;
         }
 
-        public ConfigFile ConfigFile { get; }
+        internal ConfigFile ConfigFile { get; }
 
-        public ConfigDescription Description { get; }
+        internal ConfigDescription Description { get; }
 
-        public Type SettingType { get; }
+        internal Type SettingType { get; }
 
-        public object DefaultValue { get; }
+        private object DefaultValue { get; }
 
-        public abstract object BoxedValue { get; }
+        internal abstract object BoxedValue { get; }
 
-        public string GetSerializedValue() => ConfigFile.Serialize(BoxedValue);
+        internal string GetSerializedValue() => ConfigFile.Serialize(BoxedValue);
 
         // Takes a value as written in the file, without saving; text that does not parse is ignored.
-        public void SetSerializedValue(string value)
+        internal void SetSerializedValue(string value)
         {
             if (ConfigFile.TryDeserialize(value, SettingType, out object parsed))
             {
@@ -80,7 +80,7 @@ namespace BepInEx.Configuration
             }
         }
 
-        public override object BoxedValue => Value;
+        internal override object BoxedValue => Value;
 
         internal override void Load(object value) => _value = (T)ClampValue(value);
     }
@@ -93,17 +93,17 @@ namespace BepInEx.Configuration
             AcceptableValues = acceptableValues;
         }
 
-        public string Description { get; }
+        internal string Description { get; }
 
-        public AcceptableValueBase AcceptableValues { get; }
+        internal AcceptableValueBase AcceptableValues { get; }
     }
 
     public abstract class AcceptableValueBase
     {
-        public abstract object Clamp(object value);
+        internal abstract object Clamp(object value);
 
         // The comment line that the config file shows above the setting.
-        public abstract string ToDescriptionString();
+        internal abstract string ToDescriptionString();
     }
 
     public class AcceptableValueRange<T> : AcceptableValueBase where T : IComparable
@@ -119,14 +119,14 @@ namespace BepInEx.Configuration
             MaxValue = maxValue;
         }
 
-        public T MinValue { get; }
+        private T MinValue { get; }
 
-        public T MaxValue { get; }
+        private T MaxValue { get; }
 
-        public override object Clamp(object value) =>
+        internal override object Clamp(object value) =>
             MinValue.CompareTo(value) > 0 ? MinValue : MaxValue.CompareTo(value) < 0 ? MaxValue : value;
 
-        public override string ToDescriptionString() =>
+        internal override string ToDescriptionString() =>
             $"# Acceptable value range: From {ConfigFile.Serialize(MinValue)} to {ConfigFile.Serialize(MaxValue)}";
     }
 }

@@ -31,7 +31,7 @@ namespace BepInEx.Configuration
             }
         }
 
-        public string ConfigFilePath { get; }
+        private string ConfigFilePath { get; }
 
         public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, string description) =>
             Bind(section, key, defaultValue, new ConfigDescription(description));
@@ -55,7 +55,7 @@ namespace BepInEx.Configuration
         }
 
         // Reads the file again: bound settings take its values, other lines are kept for saving.
-        public void Reload()
+        private void Reload()
         {
             _orphanedEntries.Clear();
             string section = "";
@@ -83,7 +83,7 @@ namespace BepInEx.Configuration
         }
 
         // Writes every setting, sections and keys in order, creating the folder when missing.
-        public void Save()
+        internal void Save()
         {
             var text = new StringBuilder();
             if (_ownerMetadata != null)

@@ -1,5 +1,5 @@
 // Stand-in for BepInEx's ManualLogSource: each message becomes the line "[Level: Source] message",
-// which is printed to the console and handed to LogWritten.
+// which is printed to the console.
 using System;
 
 namespace BepInEx.Logging
@@ -11,19 +11,11 @@ namespace BepInEx.Logging
             SourceName = sourceName;
         }
 
-        // Every logged line, from every source, as printed.
-        public static event Action<string> LogWritten;
-
-        // Whether lines are also printed to the console.
-        public static bool WriteToConsole { get; set; } = true;
-
-        public string SourceName { get; }
+        private string SourceName { get; }
 
         public void LogError(object data) => Write("Error", data);
 
         public void LogWarning(object data) => Write("Warning", data);
-
-        public void LogMessage(object data) => Write("Message", data);
 
         public void LogInfo(object data) => Write("Info", data);
 
@@ -31,13 +23,7 @@ namespace BepInEx.Logging
 
         private void Write(string level, object data)
         {
-            string line = $"[{level}: {SourceName}] {data}";
-            if (WriteToConsole)
-            {
-                Console.WriteLine(line);
-            }
-
-            LogWritten?.Invoke(line);
+            Console.WriteLine($"[{level}: {SourceName}] {data}");
         }
     }
 }

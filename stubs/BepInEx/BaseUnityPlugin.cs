@@ -21,21 +21,15 @@ namespace BepInEx
                 throw new InvalidOperationException($"{GetType().FullName} has no BepInPlugin attribute.");
             }
 
-            if (!Chainloader.PluginInfos.TryGetValue(metadata.GUID, out PluginInfo info) || info == null)
+            if (!Chainloader.PluginInfos.ContainsKey(metadata.GUID))
             {
-                info = new PluginInfo();
-                Chainloader.PluginInfos[metadata.GUID] = info;
+                Chainloader.PluginInfos[metadata.GUID] = new PluginInfo { Metadata = metadata };
             }
 
-            info.Metadata ??= metadata;
-            info.Instance = this;
-            Info = info;
             Logger = new ManualLogSource(metadata.Name);
             string path = Path.Combine(Environment.CurrentDirectory, "BepInEx", "config", metadata.GUID + ".cfg");
             Config = new ConfigFile(path, false, metadata);
         }
-
-        public PluginInfo Info { get; }
 
         public ConfigFile Config { get; }
 
@@ -83,7 +77,5 @@ namespace BepInEx
     public class PluginInfo
     {
         public BepInPlugin Metadata { get; set; }
-
-        public BaseUnityPlugin Instance { get; set; }
     }
 }

@@ -14,17 +14,12 @@ using UnityEngine.UI;
 
 public static partial class GameHost
 {
-    public const string TitleScene = "Title";
-    public const string AirportScene = "Airport";
+    private const string TitleScene = "Title";
+    private const string AirportScene = "Airport";
 
-    public static readonly string[] LevelScenePaths = Enumerable.Range(0, 8)
+    private static readonly string[] LevelScenePaths = Enumerable.Range(0, 8)
         .Select(index => $"Assets/8_SCENES/Generated/Level_{index}.unity")
         .ToArray();
-
-    /// <summary>
-    /// Set when the main menu's Leave Game button is pressed.
-    /// </summary>
-    public static bool QuitRequested { get; private set; }
 
     private static readonly Dictionary<GameObject, SegmentSpec> PendingSegments = new Dictionary<GameObject, SegmentSpec>();
 
@@ -39,7 +34,6 @@ public static partial class GameHost
         ResetOnline();
         PendingSegments.Clear();
         GameHandler.Clear();
-        QuitRequested = false;
         Ascents.currentAscent = 0;
         RunSettings.IsCustomRun = false;
         RunSettings.isMiniRun = false;
@@ -58,7 +52,7 @@ public static partial class GameHost
             MainMenu menu = canvas.AddComponent<MainMenu>();
             menu.playButton = CreateMenuButton("UI_MainMenuButton_Play", canvas.transform, "PLAY");
             Button leave = CreateMenuButton("UI_MainMenuButton_LeaveGame (2)", canvas.transform, "LEAVE GAME");
-            leave.onClick.AddListener(() => QuitRequested = true);
+            leave.onClick.AddListener(Engine.Quit);
             CreateEventSystem();
         });
     }
@@ -202,7 +196,6 @@ public static partial class GameHost
     /// </summary>
     internal static void BuildTerrain(SegmentSpec spec, GameObject root)
     {
-        root.AddComponent<Biome>();
         var variants = new GameObject("Variants");
         variants.transform.SetParent(root.transform);
         bool biomeVariant = spec.Biome is Biome.BiomeType.Jungle or Biome.BiomeType.Airport or Biome.BiomeType.Tropics;

@@ -5,7 +5,7 @@ using System;
 using UnityEngine;
 using Zorro.Core;
 
-public class Biome : MonoBehaviour
+public class Biome
 {
     public enum BiomeType
     {

@@ -21,8 +21,6 @@ namespace Photon.Realtime
 
         public string NickName { get; set; }
 
-        public string UserId { get; set; }
-
         public Hashtable CustomProperties { get; } = new Hashtable();
     }
 
@@ -35,11 +33,9 @@ namespace Photon.Realtime
 
         public string Name { get; }
 
-        public Dictionary<int, Player> Players { get; } = new Dictionary<int, Player>();
+        private Dictionary<int, Player> Players { get; } = new Dictionary<int, Player>();
 
         // False when another player already has that actor number.
         public bool AddPlayer(Player player) => Players.TryAdd(player.ActorNumber, player);
-
-        public bool RemovePlayer(Player player) => Players.Remove(player.ActorNumber);
     }
 }

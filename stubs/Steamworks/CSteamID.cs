@@ -50,9 +50,6 @@ namespace Steamworks
     public struct AvatarImageLoaded_t
     {
         public CSteamID m_steamID;
-        public int m_iImage;
-        public int m_iWide;
-        public int m_iTall;
     }
 
     public struct GameOverlayActivated_t
@@ -70,9 +67,9 @@ namespace Steamworks
             m_SteamID = ulSteamID;
         }
 
-        public uint GetAccountID() => (uint)(m_SteamID & 0xFFFFFFFFUL);
+        private uint GetAccountID() => (uint)(m_SteamID & 0xFFFFFFFFUL);
 
-        public uint GetUnAccountInstance() => (uint)((m_SteamID >> 32) & 0xFFFFFUL);
+        private uint GetUnAccountInstance() => (uint)((m_SteamID >> 32) & 0xFFFFFUL);
 
         public EAccountType GetEAccountType() => (EAccountType)((m_SteamID >> 52) & 0xFUL);
 

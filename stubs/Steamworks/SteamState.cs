@@ -21,7 +21,7 @@ namespace Steamworks
 
         public static bool OverlayEnabled { get; set; }
 
-        public static bool OverlayActive { get; private set; }
+        private static bool OverlayActive { get; set; }
 
         public static Dictionary<ulong, string> PersonaNames { get; } = new Dictionary<ulong, string>();
 
@@ -67,7 +67,7 @@ namespace Steamworks
             AvatarHandles[steamId] = image;
             if (Running)
             {
-                Raise(new AvatarImageLoaded_t { m_steamID = new CSteamID(steamId), m_iImage = image, m_iWide = width, m_iTall = height });
+                Raise(new AvatarImageLoaded_t { m_steamID = new CSteamID(steamId) });
             }
 
             RaisePersonaChange(steamId, EPersonaChange.k_EPersonaChangeAvatar);
@@ -75,7 +75,7 @@ namespace Steamworks
         }
 
         // The user has no avatar any more: GetLargeFriendAvatar gives 0.
-        public static void RemoveAvatar(ulong steamId)
+        private static void RemoveAvatar(ulong steamId)
         {
             if (AvatarHandles.Remove(steamId, out int image))
             {

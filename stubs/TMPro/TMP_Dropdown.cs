@@ -16,10 +16,6 @@ namespace TMPro
         [Serializable]
         public class OptionData
         {
-            public OptionData()
-            {
-            }
-
             public OptionData(string text)
             {
                 this.text = text;

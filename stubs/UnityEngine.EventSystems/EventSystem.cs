@@ -23,12 +23,6 @@ namespace UnityEngine.EventSystems
 
     public class BaseEventData
     {
-        public BaseEventData(EventSystem eventSystem)
-        {
-            currentEventSystem = eventSystem;
-        }
-
-        public EventSystem currentEventSystem { get; }
     }
 
     public abstract class UIBehaviour : MonoBehaviour
@@ -49,9 +43,9 @@ namespace UnityEngine.EventSystems
 
         public GameObject currentSelectedGameObject => _selected;
 
-        public bool alreadySelecting => _selecting;
+        internal bool alreadySelecting => _selecting;
 
-        public void SetSelectedGameObject(GameObject selected) => SetSelectedGameObject(selected, new BaseEventData(this));
+        public void SetSelectedGameObject(GameObject selected) => SetSelectedGameObject(selected, new BaseEventData());
 
         public void SetSelectedGameObject(GameObject selected, BaseEventData pointer)
         {

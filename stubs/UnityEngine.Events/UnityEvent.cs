@@ -14,15 +14,11 @@ namespace UnityEngine.Events
         protected List<Delegate> Listeners = new List<Delegate>();
 
         public void RemoveAllListeners() => Listeners.Clear();
-
-        public int GetListenerCount() => Listeners.Count;
     }
 
     public class UnityEvent : UnityEventBase
     {
         public void AddListener(UnityAction call) => Listeners.Add(call);
-
-        public void RemoveListener(UnityAction call) => Listeners.Remove(call);
 
         public void Invoke()
         {
@@ -36,8 +32,6 @@ namespace UnityEngine.Events
     public class UnityEvent<T0> : UnityEventBase
     {
         public void AddListener(UnityAction<T0> call) => Listeners.Add(call);
-
-        public void RemoveListener(UnityAction<T0> call) => Listeners.Remove(call);
 
         public void Invoke(T0 arg0)
         {

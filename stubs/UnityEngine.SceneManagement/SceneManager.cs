@@ -2,7 +2,6 @@
 // scene, the DontDestroyOnLoad scene, and LoadScene, which destroys the last scene's objects and
 // raises sceneLoaded and activeSceneChanged.
 using System;
-using System.Linq;
 
 namespace UnityEngine.SceneManagement
 {
@@ -45,10 +44,6 @@ namespace UnityEngine.SceneManagement
         public string name { get; }
 
         public SceneHandle handle { get; }
-
-        public bool IsValid() => (int)handle != 0;
-
-        public GameObject[] GetRootGameObjects() => Engine.RootsOf(this).ToArray();
 
         public bool Equals(Scene other) => handle.Equals(other.handle);
 

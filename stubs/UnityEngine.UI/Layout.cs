@@ -183,20 +183,17 @@ namespace UnityEngine.UI
             PreferredSize
         }
 
-        public FitMode horizontalFit { get; set; }
-
         public FitMode verticalFit { get; set; }
 
         internal void Fit(int axis)
         {
-            FitMode mode = axis == 0 ? horizontalFit : verticalFit;
-            if (mode == FitMode.Unconstrained)
+            if (axis != 1 || verticalFit == FitMode.Unconstrained)
             {
                 return;
             }
 
             Vector3 sizes = LayoutRebuilder.GetLayoutSizes((RectTransform)transform, axis);
-            LayoutRebuilder.SetSize((RectTransform)transform, axis, mode == FitMode.MinSize ? sizes.x : sizes.y);
+            LayoutRebuilder.SetSize((RectTransform)transform, axis, verticalFit == FitMode.MinSize ? sizes.x : sizes.y);
         }
     }
 

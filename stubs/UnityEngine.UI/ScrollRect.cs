@@ -40,8 +40,6 @@ namespace UnityEngine.UI
 
         public ScrollbarVisibility verticalScrollbarVisibility { get; set; }
 
-        public Vector2 velocity { get; set; }
-
         private RectTransform ViewRect => viewport != null ? viewport : transform as RectTransform;
 
         /// <summary>
@@ -88,9 +86,11 @@ namespace UnityEngine.UI
             }
         }
 
+        /// <summary>
+        /// The content moves only when it is placed, so there is no inertia to stop.
+        /// </summary>
         public void StopMovement()
         {
-            velocity = Vector2.zero;
         }
 
         /// <summary>

@@ -22,8 +22,6 @@ namespace UnityEngine.UI
 
         public Mode mode { get; set; }
 
-        public bool wrapAround { get; set; }
-
         public Selectable selectOnUp { get; set; }
 
         public Selectable selectOnDown { get; set; }
@@ -46,21 +44,12 @@ namespace UnityEngine.UI
 
         public Color selectedColor { get; set; }
 
-        public Color disabledColor { get; set; }
-
-        public float colorMultiplier { get; set; }
-
-        public float fadeDuration { get; set; }
-
         public static ColorBlock defaultColorBlock => new ColorBlock
         {
             normalColor = Color.white,
             highlightedColor = new Color(0.96f, 0.96f, 0.96f),
             pressedColor = new Color(0.78f, 0.78f, 0.78f),
             selectedColor = new Color(0.96f, 0.96f, 0.96f),
-            disabledColor = new Color(0.78f, 0.78f, 0.78f, 0.5f),
-            colorMultiplier = 1f,
-            fadeDuration = 0.1f
         };
     }
 

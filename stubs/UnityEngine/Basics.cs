@@ -17,8 +17,6 @@ namespace UnityEngine
 
         public static float deltaTime { get; private set; }
 
-        public static float unscaledDeltaTime => deltaTime;
-
         internal static void BeginFrame(float delta)
         {
             frameCount++;
@@ -49,8 +47,6 @@ namespace UnityEngine
 
     public static class Debug
     {
-        public static void Log(object message) => Console.WriteLine(message);
-
         public static void LogWarning(object message) => Console.WriteLine(message);
 
         public static void LogError(object message) => Console.Error.WriteLine(message);
@@ -78,8 +74,6 @@ namespace UnityEngine
 
     public sealed class CanvasGroup : Behaviour
     {
-        public float alpha { get; set; } = 1f;
-
         public bool interactable { get; set; } = true;
 
         public bool blocksRaycasts { get; set; } = true;
@@ -102,13 +96,16 @@ namespace UnityEngine
 
         public int height { get; }
 
-        public byte[] RawData { get; private set; } = Array.Empty<byte>();
+        private byte[] RawData { get; set; } = Array.Empty<byte>();
 
         public void LoadRawTextureData(byte[] data)
         {
             RawData = (byte[])data.Clone();
         }
 
+        /// <summary>
+        /// The pixels are kept as loaded; with nothing drawn there is no GPU copy to update.
+        /// </summary>
         public void Apply(bool updateMipmaps, bool makeNoLongerReadable)
         {
         }

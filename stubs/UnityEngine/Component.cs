@@ -74,23 +74,7 @@ namespace UnityEngine
 
         internal Stack<IEnumerator> Stack { get; } = new Stack<IEnumerator>();
 
-        internal float ResumeTime { get; set; }
-
         internal int ResumeFrame { get; set; }
-    }
-
-    public class YieldInstruction
-    {
-    }
-
-    public sealed class WaitForSeconds : YieldInstruction
-    {
-        public WaitForSeconds(float seconds)
-        {
-            Seconds = seconds;
-        }
-
-        internal float Seconds { get; }
     }
 
     public class MonoBehaviour : Behaviour
@@ -109,16 +93,6 @@ namespace UnityEngine
             _coroutines.Add(coroutine);
             Engine.Step(coroutine);
             return coroutine;
-        }
-
-        public void StopCoroutine(Coroutine routine)
-        {
-            _coroutines.Remove(routine);
-        }
-
-        public void StopAllCoroutines()
-        {
-            _coroutines.Clear();
         }
 
         internal void ResetLifecycle()
@@ -159,7 +133,7 @@ namespace UnityEngine
         {
             foreach (Coroutine coroutine in _coroutines.ToArray())
             {
-                if (coroutine.ResumeTime <= Time.time && coroutine.ResumeFrame <= Time.frameCount && _coroutines.Contains(coroutine) && !Engine.Step(coroutine))
+                if (coroutine.ResumeFrame <= Time.frameCount && _coroutines.Contains(coroutine) && !Engine.Step(coroutine))
                 {
                     _coroutines.Remove(coroutine);
                 }

@@ -119,20 +119,15 @@ namespace UnityEngine
                     continue;
                 }
 
-                switch (top.Current)
+                if (top.Current is IEnumerator nested)
                 {
-                    case IEnumerator nested:
-                        coroutine.Stack.Push(nested);
-                        continue;
-                    case WaitForSeconds wait:
-                        coroutine.ResumeTime = Time.time + wait.Seconds;
-                        coroutine.ResumeFrame = Time.frameCount + 1;
-                        return true;
-                    default:
-                        coroutine.ResumeTime = 0f;
-                        coroutine.ResumeFrame = Time.frameCount + 1;
-                        return true;
+                    coroutine.Stack.Push(nested);
+                    continue;
                 }
+
+                // Anything else yielded waits for the next frame.
+                coroutine.ResumeFrame = Time.frameCount + 1;
+                return true;
             }
 
             return false;

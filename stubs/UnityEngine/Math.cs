@@ -4,7 +4,7 @@ using System;
 
 namespace UnityEngine
 {
-    public struct Vector2 : IEquatable<Vector2>
+    public struct Vector2
     {
         public float x;
         public float y;
@@ -24,18 +24,6 @@ namespace UnityEngine
         public static Vector2 operator +(Vector2 a, Vector2 b) => new Vector2(a.x + b.x, a.y + b.y);
 
         public static Vector2 operator -(Vector2 a, Vector2 b) => new Vector2(a.x - b.x, a.y - b.y);
-
-        public static Vector2 operator *(Vector2 a, float d) => new Vector2(a.x * d, a.y * d);
-
-        public static bool operator ==(Vector2 a, Vector2 b) => a.Equals(b);
-
-        public static bool operator !=(Vector2 a, Vector2 b) => !a.Equals(b);
-
-        public bool Equals(Vector2 other) => x == other.x && y == other.y;
-
-        public override bool Equals(object obj) => obj is Vector2 other && Equals(other);
-
-        public override int GetHashCode() => HashCode.Combine(x, y);
 
         public override string ToString() => $"({x:F2}, {y:F2})";
     }

@@ -1,13 +1,12 @@
 // Stand-in for the Unity engine's Transform and RectTransform: parent and children, sibling
 // order, path lookup, and a RectTransform whose rect follows anchors, offsets and the parent's
 // rect as in the engine (no rotation; scale is stored only).
-using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
 
 namespace UnityEngine
 {
-    public class Transform : Component, IEnumerable
+    public class Transform : Component
     {
         private Transform _parent;
         private List<Transform> _children = new List<Transform>();
@@ -25,8 +24,6 @@ namespace UnityEngine
         public int childCount => _children.Count;
 
         public Vector3 localScale { get; set; } = Vector3.one;
-
-        public Vector3 localPosition { get; set; }
 
         public void SetParent(Transform p) => SetParent(p, true);
 
@@ -80,8 +77,6 @@ namespace UnityEngine
 
         public void SetAsFirstSibling() => SetSiblingIndex(0);
 
-        public void SetAsLastSibling() => SetSiblingIndex(int.MaxValue);
-
         /// <summary>
         /// Follows a "a/b/c" path through children by name, inactive ones included.
         /// </summary>
@@ -100,25 +95,10 @@ namespace UnityEngine
             return current;
         }
 
-        public bool IsChildOf(Transform p)
-        {
-            for (Transform current = this; current != null; current = current._parent)
-            {
-                if (current == p)
-                {
-                    return true;
-                }
-            }
-
-            return false;
-        }
-
-        public IEnumerator GetEnumerator() => _children.ToList().GetEnumerator();
-
         /// <summary>
-        /// Position of this transform's origin in its parent's space.
+        /// Position of this transform's origin in its parent's space; only UI rects are placed.
         /// </summary>
-        internal virtual Vector2 OriginInParent => new Vector2(localPosition.x, localPosition.y);
+        internal virtual Vector2 OriginInParent => Vector2.zero;
 
         internal Vector2 WorldOrigin => OriginInParent + (_parent == null ? Vector2.zero : _parent.WorldOrigin);
     }
