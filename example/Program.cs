@@ -133,6 +133,10 @@ internal static class Program
             case "select":
                 Report(GameInput.Select(Screen, rest), "no visible control " + rest);
                 break;
+            case "up":
+            case "down":
+                Report(GameInput.Move(command == "down"), "nothing selected that way");
+                break;
             case "screen":
                 Engine.RunFrame();
                 foreach (string item in GameInput.Screen(Screen))
@@ -313,6 +317,6 @@ internal static class Program
   wait <seconds> | win | lose | leave | language <English|SimplifiedChinese|...>
   steam on|off | steam name <id> <name> | steam friend <id> <None|Friend|RequestRecipient|RequestInitiator|Blocked>
   steam avatar <id> <width> <height> | steam avatar <id> loading | steam overlay on|off|close
-  pause | back | screen | press <label> | type <text> | pick <dropdown label> <option> | select <label>
+  pause | back | screen | press <label> | type <text> | pick <dropdown label> <option> | select <label> | up | down
   history | quit";
 }

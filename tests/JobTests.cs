@@ -4,8 +4,6 @@ using System.Linq;
 using Newtonsoft.Json.Linq;
 using Steamworks;
 using UnityEngine;
-using UnityEngine.EventSystems;
-using UnityEngine.UI;
 using Xunit;
 
 namespace ClimbInfoTracker.Tests;
@@ -317,8 +315,9 @@ public class JobTests
     {
         using var session = new Session(() => Session.Seed(Enumerable.Range(1, 8).Select(i => Session.Rec(i.ToString(), "Failed", i)).ToArray()));
         Session.OpenRecords();
-        EventSystem.current.SetSelectedGameObject(
-            Session.Screen.GetComponentsInChildren<Button>().Where(button => button.name.EndsWith("Delete", StringComparison.Ordinal)).ElementAt(5).gameObject);
+        Assert.True(GameInput.Select(Session.Screen, "Delete"));
+        Assert.True(Enumerable.Range(0, 5).All(_ => GameInput.Move(down: true)));
+        Assert.Contains("Level_6", Session.ScreenText.Substring(Session.ScreenText.IndexOf("*[Delete]", StringComparison.Ordinal) - 120));
         GameHost.PauseMenu.GoBack();
         Session.Press("CLIMB RECORDS");
 

@@ -1,7 +1,7 @@
 // Acts as the player on the UI that is on screen, for the example host and the tests: reads the
 // visible texts and controls under a root in hierarchy order (what a mask clips away is not
 // shown), presses buttons by label, types into the search field, picks dropdown options through
-// their popup and selects controls.
+// their popup, selects controls and moves the selection up and down.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -114,6 +114,25 @@ public static class GameInput
         }
 
         EventSystem.current.SetSelectedGameObject(control.gameObject);
+        return true;
+    }
+
+    /// <summary>
+    /// Moves the selection one step up or down as the arrow keys and the d-pad do; with nothing
+    /// selected, or nothing that way, the selection stays.
+    /// </summary>
+    public static bool Move(bool down)
+    {
+        Selectable current = EventSystem.current != null && EventSystem.current.currentSelectedGameObject != null
+            ? EventSystem.current.currentSelectedGameObject.GetComponent<Selectable>()
+            : null;
+        Selectable next = current == null ? null : down ? current.FindSelectableOnDown() : current.FindSelectableOnUp();
+        if (next == null || !next.isActiveAndEnabled)
+        {
+            return false;
+        }
+
+        EventSystem.current.SetSelectedGameObject(next.gameObject);
         return true;
     }
 

@@ -1,7 +1,7 @@
-// Stand-in for the Unity UI package's selectable controls: Selectable (interactable, navigation,
-// colours, target graphic, IsInteractable with parent CanvasGroups), Navigation, ColorBlock,
-// Button with onClick, Toggle with isOn, and Scrollbar with value and size (its handle is not
-// moved, as nothing is drawn).
+// Stand-in for the Unity UI package's selectable controls: Selectable (interactable, navigation
+// and its up and down lookups, colours, target graphic, IsInteractable with parent CanvasGroups),
+// Navigation, ColorBlock, Button with onClick, Toggle with isOn, and Scrollbar with value and size
+// (its handle is not moved, as nothing is drawn).
 using System;
 using UnityEngine.Events;
 using UnityEngine.EventSystems;
@@ -85,6 +85,10 @@ namespace UnityEngine.UI
             return true;
         }
 
+        public Selectable FindSelectableOnUp() => FindSelectableOn(navigation.selectOnUp, 1f);
+
+        public Selectable FindSelectableOnDown() => FindSelectableOn(navigation.selectOnDown, -1f);
+
         public virtual void Select()
         {
             if (EventSystem.current != null && !EventSystem.current.alreadySelecting)
@@ -100,6 +104,50 @@ namespace UnityEngine.UI
         public virtual void OnDeselect(BaseEventData eventData)
         {
         }
+
+        /// <summary>
+        /// Explicit navigation gives its own target; vertical or automatic navigation gives the
+        /// active, interactable, navigable control under the same root that lies most nearly in
+        /// the direction (+1 up, -1 down) from this control's edge, masks not counting; the other
+        /// modes give nothing.
+        /// </summary>
+        private Selectable FindSelectableOn(Selectable explicitTarget, float direction)
+        {
+            if (navigation.mode == Navigation.Mode.Explicit)
+            {
+                return explicitTarget;
+            }
+
+            if ((navigation.mode & Navigation.Mode.Vertical) == 0)
+            {
+                return null;
+            }
+
+            Vector2 from = Center(this) + new Vector2(0f, direction * ((transform as RectTransform)?.rect.height ?? 0f) / 2f);
+            Selectable best = null;
+            float bestScore = 0f;
+            foreach (Selectable candidate in transform.root.GetComponentsInChildren<Selectable>())
+            {
+                if (candidate == this || !candidate.isActiveAndEnabled || !candidate.IsInteractable() || candidate.navigation.mode == Navigation.Mode.None)
+                {
+                    continue;
+                }
+
+                Vector2 toCandidate = Center(candidate) - from;
+                float along = toCandidate.y * direction;
+                float score = along > 0f ? along / (toCandidate.x * toCandidate.x + toCandidate.y * toCandidate.y) : 0f;
+                if (score > bestScore)
+                {
+                    best = candidate;
+                    bestScore = score;
+                }
+            }
+
+            return best;
+        }
+
+        private static Vector2 Center(Selectable control) =>
+            control.transform is RectTransform rect ? rect.WorldOrigin + rect.rect.center : control.transform.WorldOrigin;
     }
 
     public class Button : Selectable
