@@ -123,7 +123,8 @@ namespace UnityEngine.UI
                 return null;
             }
 
-            Vector2 from = Center(this) + new Vector2(0f, direction * ((transform as RectTransform)?.rect.height ?? 0f) / 2f);
+            Bounds own = RectTransformUtility.CalculateRelativeRectTransformBounds(transform.root, transform);
+            Vector3 from = own.center + new Vector3(0f, direction * own.extents.y, 0f);
             Selectable best = null;
             float bestScore = 0f;
             foreach (Selectable candidate in transform.root.GetComponentsInChildren<Selectable>())
@@ -133,7 +134,7 @@ namespace UnityEngine.UI
                     continue;
                 }
 
-                Vector2 toCandidate = Center(candidate) - from;
+                Vector3 toCandidate = RectTransformUtility.CalculateRelativeRectTransformBounds(transform.root, candidate.transform).center - from;
                 float along = toCandidate.y * direction;
                 float score = along > 0f ? along / (toCandidate.x * toCandidate.x + toCandidate.y * toCandidate.y) : 0f;
                 if (score > bestScore)
@@ -145,9 +146,6 @@ namespace UnityEngine.UI
 
             return best;
         }
-
-        private static Vector2 Center(Selectable control) =>
-            control.transform is RectTransform rect ? rect.WorldOrigin + rect.rect.center : control.transform.WorldOrigin;
     }
 
     public class Button : Selectable
