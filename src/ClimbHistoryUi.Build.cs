@@ -21,7 +21,7 @@ internal static partial class ClimbHistoryUi
         // separate fields instead of one combined name with variants.
         if (string.IsNullOrWhiteSpace(mapBiome.TitleKey)
             && !mapBiome.TfaSegmentIndex.HasValue
-            && mapBiome.BiomeType is Biome.BiomeType.Cloudtop or Biome.BiomeType.Treetop)
+            && mapBiome.BiomeType is Biome.BiomeType.Volcano or Biome.BiomeType.Gloom)
         {
             foreach (var displayName in GetBiomeDisplayNames(mapBiome.BiomeType))
                 yield return displayName;

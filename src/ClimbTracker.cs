@@ -258,13 +258,15 @@ namespace ClimbInfoTracker
             }
 
             string value = runId.ToString("D");
-            // Resumed means the history switched to a stored run with this ID, so PLL and TFA
-            // state are rebuilt from that record. Conflict means an already-confirmed ID differs,
-            // and the new one is dropped.
+            // Resumed means the history switched to a stored run with this ID, so PLL, TFA and
+            // TerrainRandomiser capture state are rebuilt for that record. Conflict means an
+            // already-confirmed ID differs, and the new one is dropped.
             RunIdConfirmationResult result = _history.ConfirmActiveRunId(value);
             if (result == RunIdConfirmationResult.Resumed)
             {
                 ClimbRecord r = _history.ActiveRecord;
+                _delayedTerrainRandomiserCaptureAttempted = false;
+                _uiTerrainRandomiserCaptureAttempted = false;
                 ResetPLLMapCaptureState(_tfaStatus == TfaRouteStatus.NotApplicable
                                         && (r?.PLLMapSeed != null || PLLCompatibility.IsMapActive()));
                 TryCaptureActiveTfaMap();
@@ -644,7 +646,7 @@ namespace ClimbInfoTracker
                 MapBiomeInfo existing = record.MapBiomes[i];
                 bool needsVariant = MapBiomeCollector.HasVariant(stage.BiomeType)
                                     && string.IsNullOrWhiteSpace(existing.Variant);
-                bool needsTomb = stage.BiomeType == Biome.BiomeType.Tomb
+                bool needsTomb = stage.BiomeType == Biome.BiomeType.Mesa
                                  && existing.OpenTomb == null;
                 if (!needsVariant && !needsTomb)
                 {

@@ -109,7 +109,17 @@ public class JobTests
     {
         using var session = new Session();
         GameHost.InstallTfa(new[] { Session.Segment(Biome.BiomeType.Tropics, "Lava"), Session.Segment(Biome.BiomeType.Mesa, "TumblerHell", true) }, 4242, apocalypse: true);
-        Session.StartClimb();
+        GameHost.GoOffline();
+        GameHost.LoadLevel(1, new[] { Session.Segment(Biome.BiomeType.Shore, "BlackSand") });
+        Transform tombLayout = Resources.FindObjectsOfTypeAll<Transform>().Single(transform => transform.name == "Layout");
+        Transform entrances = tombLayout.parent;
+        tombLayout.SetParent(null);
+        GameHost.StartRun();
+        Engine.RunFrame();
+        Assert.Equal("TumblerHell", (string)Session.Record["MapBiomes"][1]["Variant"]);
+        Assert.Null((bool?)Session.Record["MapBiomes"][1]["OpenTomb"]);
+        tombLayout.SetParent(entrances);
+        Engine.Wait(1.5f);
 
         JObject record = Session.Record;
         Assert.True((bool)record["TrueFinalAscentEnabled"]);
@@ -199,12 +209,14 @@ public class JobTests
         ClimbRecord record = Session.Rec("11111111-2222-3333-4444-555555555555", "Summited", 5, Session.Steam(AliceId, "Alice"));
         record.RunIdConfirmed = true;
         record.MapBiomes.Add(new MapBiomeInfo { BiomeType = Biome.BiomeType.Mesa, Variant = "CactusHell", OpenTomb = false });
+        record.MapBiomes.Add(new MapBiomeInfo { BiomeType = Biome.BiomeType.Volcano });
         using var session = new Session(() => Session.Seed(Session.Rec("old", "Failed", 10), record));
         Session.OpenRecords();
         Session.Press("Details");
 
         string screen = Session.ScreenText;
         Assert.Contains("1. Mesa (CactusHell, Tomb Closed)", screen);
+        Assert.Contains("2. Caldera\n3. The Kiln", screen);
         Assert.Contains("1. Alice\nSteam: " + AliceId, screen);
         Assert.Contains("Run ID: 11111111-2222-3333-4444-555555555555", screen);
         Session.Press("Close");

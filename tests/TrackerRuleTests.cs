@@ -87,6 +87,8 @@ public class TrackerRuleTests
     public void AConfirmedRunIdResumesTheStoredRunOfTheSameRoomAndLaterIdsAreIgnored()
     {
         using var session = new Session();
+        GameHost.SetSteam(true);
+        GameHost.InstallTerrainRandomiser(new TerrainRandomiser.MapSettings { enableRandomiser = true, seed = 9 });
         var runId = Guid.NewGuid();
         Session.StartClimb("Room");
         GameHost.SetRunIdForLobby(runId);
@@ -94,12 +96,15 @@ public class TrackerRuleTests
         GameHost.LeaveGame();
 
         Session.StartClimb("Room");
+        Engine.Wait(6f);
         GameHost.ReceiveRunId(runId);
         GameHost.ReceiveRunId(Guid.NewGuid());
+        Engine.RunFrame();
 
         Assert.Empty(Session.History["Records"]);
         Assert.Equal(runId.ToString("D"), (string)Session.Record["RunId"]);
         Assert.Equal(250f, (float)Session.Record["CurrentHeightMeters"]);
+        Assert.Equal(9, (int)Session.Record["TerrainRandomiserSeed"]);
     }
 
     [Fact]
