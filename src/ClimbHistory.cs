@@ -61,7 +61,7 @@ internal sealed class ClimbHistory
 
             // Starting a different run closes the current one as Abandoned, keeping its last
             // recorded duration.
-            FinalizeActive("Abandoned", _data.ActiveRecord.DurationSeconds);
+            FinalizeActive(ClimbOutcome.Abandoned, _data.ActiveRecord.DurationSeconds);
         }
 
         NormalizeRecord(record);
@@ -103,7 +103,7 @@ internal sealed class ClimbHistory
             // than overwritten.
             if (activeRecord != null)
             {
-                FinalizeActive("Abandoned", activeRecord.DurationSeconds);
+                FinalizeActive(ClimbOutcome.Abandoned, activeRecord.DurationSeconds);
             }
 
             // The record is moved out of history before it becomes active, so the same run never
@@ -417,7 +417,7 @@ internal sealed class ClimbHistory
         deletedCount = 0;
         var candidates = new HashSet<string>(runIds, StringComparer.OrdinalIgnoreCase);
         // A record survives unless it was requested, has a completed outcome and is not the active
-        // run, so in-progress, abandoned and active runs are never deleted here.
+        // run, so in-progress and active runs are never deleted here.
         var remainingRecords = _data.Records.FindAll(record =>
             !candidates.Contains(record.RunId) || !ClimbOutcome.IsCompleted(record.Outcome) ||
             string.Equals(record.RunId, _data.ActiveRecord?.RunId, StringComparison.OrdinalIgnoreCase));
@@ -489,7 +489,7 @@ internal sealed class ClimbHistory
                record.NetworkMode == "Multiplayer" &&
                string.Equals(record.PhotonRoomName, photonRoomName, StringComparison.Ordinal) &&
                string.Equals(record.RunId, runId, StringComparison.OrdinalIgnoreCase) &&
-               (record.Outcome == "InProgress" || record.Outcome == "Abandoned");
+               (record.Outcome == ClimbOutcome.InProgress || record.Outcome == ClimbOutcome.Abandoned);
     }
 
     private static void RefreshResumedRecord(ClimbRecord record, ClimbRecord currentRecord)
@@ -531,7 +531,7 @@ internal sealed class ClimbHistory
         record.RunIdConfirmed = runIdConfirmed;
         record.StartedAtUtc = startedAtUtc;
         record.EndedAtUtc = "";
-        record.Outcome = "InProgress";
+        record.Outcome = ClimbOutcome.InProgress;
         record.DurationSeconds = Math.Max(previousDurationSeconds, currentRecord.DurationSeconds);
         record.CurrentHeightMeters = Math.Max(previousHeightMeters, currentRecord.CurrentHeightMeters);
         record.Ascent = currentRecord.Ascent;
@@ -592,7 +592,7 @@ internal sealed class ClimbHistory
         ClimbRecord record = _data.ActiveRecord;
         if (record != null)
         {
-            FinalizeActive("Abandoned", record.DurationSeconds);
+            FinalizeActive(ClimbOutcome.Abandoned, record.DurationSeconds);
         }
     }
 
@@ -605,12 +605,12 @@ internal sealed class ClimbHistory
         }
 
         // An already recorded Summited/Failed outcome wins over a speculative Abandoned.
-        if (outcome == "Abandoned")
+        if (outcome == ClimbOutcome.Abandoned)
         {
             foreach (ClimbRecord historical in _data.Records)
             {
                 if (string.Equals(historical.RunId, record.RunId, StringComparison.OrdinalIgnoreCase) &&
-                    IsCompletedOutcome(historical.Outcome))
+                    IsSummitedOrFailed(historical.Outcome))
                 {
                     // The active record is dropped without being added, so the completed
                     // historical copy stays as the only record for this run id.
@@ -636,9 +636,9 @@ internal sealed class ClimbHistory
         Save(true);
     }
 
-    private static bool IsCompletedOutcome(string outcome)
+    private static bool IsSummitedOrFailed(string outcome)
     {
-        return outcome == "Summited" || outcome == "Failed";
+        return outcome == ClimbOutcome.Summited || outcome == ClimbOutcome.Failed;
     }
 
     private static ClimbHistoryData Deserialize(string json)
@@ -884,7 +884,7 @@ internal sealed class ClimbHistory
         return copy;
     }
 
-    private static bool MergePlayers(List<ClimbPlayerInfo> activeRecordPlayers,
+    private static bool MergePlayers(List<ClimbPlayerInfo> targetPlayers,
         IReadOnlyList<ClimbPlayerInfo> observedPlayers)
     {
         var changed = false;
@@ -898,11 +898,11 @@ internal sealed class ClimbHistory
             }
 
             string displayName = PlayerIdentityCollector.GetValidDisplayName(observed);
-            ClimbPlayerInfo existing = activeRecordPlayers.Find(player =>
+            ClimbPlayerInfo existing = targetPlayers.Find(player =>
                 PlayerIdentityCollector.MatchesIdentity(player, platform, platformUserId));
             if (existing == null)
             {
-                activeRecordPlayers.Add(new ClimbPlayerInfo
+                targetPlayers.Add(new ClimbPlayerInfo
                 {
                     Platform = platform,
                     PlatformUserId = platformUserId,

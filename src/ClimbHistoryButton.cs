@@ -70,15 +70,15 @@ internal sealed class ClimbHistoryButton
         // 0.8 gives 0.6, value 0.3 gives 0.5.
         Color.RGBToHSV(color, out var hue, out var saturation, out var value);
         var borderValue = value > 0.5f ? Mathf.Clamp01(value - 0.2f) : Mathf.Clamp01(value + 0.2f);
-        var border = Color.HSVToRGB(hue, saturation, borderValue);
+        var borderColor = Color.HSVToRGB(hue, saturation, borderValue);
         if (_borderTop != null)
         {
-            _borderTop.color = border;
+            _borderTop.color = borderColor;
         }
 
         if (_borderBottom != null)
         {
-            _borderBottom.color = border;
+            _borderBottom.color = borderColor;
         }
     }
 }

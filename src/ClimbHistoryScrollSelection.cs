@@ -20,17 +20,17 @@ internal sealed class ClimbHistoryScrollSelection : MonoBehaviour, ISelectHandle
             return;
         }
 
-        var viewport = Scroll.viewport.rect;
-        var row = RectTransformUtility.CalculateRelativeRectTransformBounds(Scroll.viewport, Row);
+        var viewportRect = Scroll.viewport.rect;
+        var rowBounds = RectTransformUtility.CalculateRelativeRectTransformBounds(Scroll.viewport, Row);
         float delta;
         // A row taller than the viewport is aligned to its top edge, so its start stays visible.
-        if (row.size.y > viewport.height || row.max.y > viewport.yMax)
+        if (rowBounds.size.y > viewportRect.height || rowBounds.max.y > viewportRect.yMax)
         {
-            delta = viewport.yMax - row.max.y;
+            delta = viewportRect.yMax - rowBounds.max.y;
         }
-        else if (row.min.y < viewport.yMin)
+        else if (rowBounds.min.y < viewportRect.yMin)
         {
-            delta = viewport.yMin - row.min.y;
+            delta = viewportRect.yMin - rowBounds.min.y;
         }
         else
         {
@@ -41,7 +41,7 @@ internal sealed class ClimbHistoryScrollSelection : MonoBehaviour, ISelectHandle
         var position = Scroll.content.anchoredPosition;
         // Clamped to 0..(content height - viewport height); e.g. content 500, viewport 200 allows
         // 0..300.
-        position.y = Mathf.Clamp(position.y + delta, 0f, Mathf.Max(0f, Scroll.content.rect.height - viewport.height));
+        position.y = Mathf.Clamp(position.y + delta, 0f, Mathf.Max(0f, Scroll.content.rect.height - viewportRect.height));
         Scroll.content.anchoredPosition = position;
     }
 }

@@ -471,18 +471,18 @@ internal static partial class ClimbHistoryUi
         ConfigureTopText(divider, 60f, -132f, -60f, -134f);
         divider.gameObject.AddComponent<Image>().color = new Color(0.78f, 0.63f, 0.35f, 0.9f);
         _fellowScroll = CreateDetailsListScroll(_fellowPanel, "FellowPlayers", out _fellowContent);
-        var scrollRect = _fellowScroll.GetComponent<RectTransform>();
-        StretchToParent(scrollRect);
+        var scrollRectTransform = _fellowScroll.GetComponent<RectTransform>();
+        StretchToParent(scrollRectTransform);
         // The scroll area leaves room at the bottom for the back button and at the top for the
         // summary, search and divider.
-        scrollRect.offsetMin = new Vector2(56f, 84f);
-        scrollRect.offsetMax = new Vector2(-80f, -156f);
+        scrollRectTransform.offsetMin = new Vector2(56f, 84f);
+        scrollRectTransform.offsetMax = new Vector2(-80f, -156f);
         _fellowScroll.verticalScrollbarVisibility = ScrollRect.ScrollbarVisibility.Permanent;
-        var verticalScrollbar = _fellowScroll.verticalScrollbar.GetComponent<RectTransform>();
-        verticalScrollbar.anchorMin = new Vector2(1f, 0f);
-        verticalScrollbar.anchorMax = Vector2.one;
-        verticalScrollbar.offsetMin = new Vector2(-72f, 84f);
-        verticalScrollbar.offsetMax = new Vector2(-56f, -156f);
+        var scrollbarRect = _fellowScroll.verticalScrollbar.GetComponent<RectTransform>();
+        scrollbarRect.anchorMin = new Vector2(1f, 0f);
+        scrollbarRect.anchorMax = Vector2.one;
+        scrollbarRect.offsetMin = new Vector2(-72f, 84f);
+        scrollbarRect.offsetMax = new Vector2(-56f, -156f);
         _fellowEmpty = CreateText(_fellowPanel, "Empty", 28f, TextAlignmentOptions.Center);
         StretchToParent(_fellowEmpty.rectTransform);
         _fellowEmpty.rectTransform.offsetMin = new Vector2(120f, 160f);

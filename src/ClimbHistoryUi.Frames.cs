@@ -417,7 +417,7 @@ internal static partial class ClimbHistoryUi
         var filteredRecords = records.Where(MatchesFilters).ToList();
         // The summit count uses the filtered records, so the summary reads filtered count, total
         // count, then summits among the filtered.
-        var summitCount = filteredRecords.Count(record => record.Outcome == "Summited");
+        var summitCount = filteredRecords.Count(record => record.Outcome == ClimbOutcome.Summited);
         Plugin.Logger.LogDebug(
             $"Loaded climb history records for UI. records={records.Count}, " +
             $"summits={summitCount}, language={ClimbLocalization.CurrentCulture.Name}.");

@@ -222,7 +222,7 @@ internal static partial class ClimbHistoryUi
     /// Null stands for no outcome filter; the other entries match the outcome strings that
     /// ClimbLocalization.GetOutcome accepts.
     /// </summary>
-    private static readonly string?[] OutcomeOptions = [null, "InProgress", "Summited", "Failed", "Abandoned"];
+    private static readonly string?[] OutcomeOptions = [null, ClimbOutcome.InProgress, ClimbOutcome.Summited, ClimbOutcome.Failed, ClimbOutcome.Abandoned];
     private enum MapSource { All, Vanilla, PLL, TFA, TerrainRandomiser }
     /// <summary>
     /// Filter choices in cycling order, All first so the filter starts unset.

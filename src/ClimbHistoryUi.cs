@@ -370,8 +370,7 @@ namespace ClimbInfoTracker
             Image dividerImage = divider.gameObject.AddComponent<Image>();
             dividerImage.color = new Color(0.78f, 0.63f, 0.35f, 0.9f);
 
-            ScrollRect scrollRect = CreateScrollableContent(historyPanel, out RectTransform rowsContent);
-            _rowsContent = rowsContent;
+            ScrollRect scrollRect = CreateScrollableContent(historyPanel, out _rowsContent);
             _rowsScrollRect = scrollRect;
             RectTransform scrollRectTransform = scrollRect.GetComponent<RectTransform>();
             scrollRectTransform.anchorMin = Vector2.zero;

@@ -168,9 +168,9 @@ internal static class ClimbLocalization
     /// </summary>
     internal static string GetOutcome(string? outcome) => outcome switch
     {
-        "InProgress" => Get(ClimbText.InProgress),
-        "Summited" => Get(ClimbText.Summited),
-        "Failed" => Get(ClimbText.Failed),
+        ClimbOutcome.InProgress => Get(ClimbText.InProgress),
+        ClimbOutcome.Summited => Get(ClimbText.Summited),
+        ClimbOutcome.Failed => Get(ClimbText.Failed),
         _ => Get(ClimbText.Abandoned)
     };
 

@@ -127,7 +127,7 @@ namespace ClimbInfoTracker
                 RunId = runId,
                 StartedAtUtc = DateTimeOffset.UtcNow.Subtract(TimeSpan.FromSeconds(elapsedSeconds))
                     .ToString("O", CultureInfo.InvariantCulture),
-                Outcome = "InProgress",
+                Outcome = ClimbOutcome.InProgress,
                 DurationSeconds = elapsedSeconds,
                 CurrentHeightMeters = GetCurrentHeightMeters(),
                 Ascent = Ascents.currentAscent,
@@ -257,28 +257,28 @@ namespace ClimbInfoTracker
                 return;
             }
 
-            string value = runId.ToString("D");
+            string runIdText = runId.ToString("D");
             // Resumed means the history switched to a stored run with this ID, so PLL, TFA and
             // TerrainRandomiser capture state are rebuilt for that record. Conflict means an
             // already-confirmed ID differs, and the new one is dropped.
-            RunIdConfirmationResult result = _history.ConfirmActiveRunId(value);
+            RunIdConfirmationResult result = _history.ConfirmActiveRunId(runIdText);
             if (result == RunIdConfirmationResult.Resumed)
             {
-                ClimbRecord r = _history.ActiveRecord;
+                ClimbRecord activeRecord = _history.ActiveRecord;
                 _delayedTerrainRandomiserCaptureAttempted = false;
                 _uiTerrainRandomiserCaptureAttempted = false;
                 ResetPLLMapCaptureState(_tfaStatus == TfaRouteStatus.NotApplicable
-                                        && (r?.PLLMapSeed != null || PLLCompatibility.IsMapActive()));
+                                        && (activeRecord?.PLLMapSeed != null || PLLCompatibility.IsMapActive()));
                 TryCaptureActiveTfaMap();
                 TryCaptureCurrentPLLMapBiomeDetails();
                 TryCaptureActivePlayers();
                 Plugin.Logger.LogInfo("Resumed climb tracking from confirmed multiplayer run. "
-                                      + "room=" + r?.PhotonRoomName
-                                      + ", runId=" + value + ".");
+                                      + "room=" + activeRecord?.PhotonRoomName
+                                      + ", runId=" + runIdText + ".");
             }
             else if (result == RunIdConfirmationResult.Conflict)
             {
-                Plugin.Logger.LogWarning("Ignored conflicting run ID '" + value
+                Plugin.Logger.LogWarning("Ignored conflicting run ID '" + runIdText
                                          + "' because active climb '" + _history.ActiveRecord?.RunId
                                          + "' is already confirmed.");
             }
@@ -286,7 +286,7 @@ namespace ClimbInfoTracker
 
         internal void AbandonActiveRun()
         {
-            CompleteActiveRun("Abandoned");
+            CompleteActiveRun(ClimbOutcome.Abandoned);
         }
 
         internal void CompleteRunFromGameEnd(RunManager runManager)
@@ -298,7 +298,7 @@ namespace ClimbInfoTracker
 
             CharacterStats stats = Character.localCharacter?.refs?.stats;
             bool won = stats?.won == true;
-            CompleteActiveRun(won ? "Summited" : "Failed", runManager);
+            CompleteActiveRun(won ? ClimbOutcome.Summited : ClimbOutcome.Failed, runManager);
         }
 
         internal void DeleteRecord(string runId)
@@ -334,7 +334,7 @@ namespace ClimbInfoTracker
             // Disposing records any live climb as Abandoned, so shutdown does not leave it
             // InProgress.
             SceneManager.sceneLoaded -= OnSceneLoaded;
-            CompleteActiveRun("Abandoned");
+            CompleteActiveRun(ClimbOutcome.Abandoned);
         }
 
         void IDisposable.Dispose()
@@ -354,7 +354,7 @@ namespace ClimbInfoTracker
             // Returning to the Airport ends the current climb as Abandoned.
             if (_activeInThisProcess)
             {
-                CompleteActiveRun("Abandoned");
+                CompleteActiveRun(ClimbOutcome.Abandoned);
                 return;
             }
 
@@ -836,9 +836,9 @@ namespace ClimbInfoTracker
             // the current player count.
             IReadOnlyList<ClimbPlayerInfo> players = Array.Empty<ClimbPlayerInfo>();
             if (PluginConfig.RecordPlayerIdentities.Value
-                && PlayerIdentityCollector.TryCapture(player, out ClimbPlayerInfo player0))
+                && PlayerIdentityCollector.TryCapture(player, out ClimbPlayerInfo playerInfo))
             {
-                players = new[] { player0 };
+                players = new[] { playerInfo };
             }
             _history.ObservePlayers(players, GetPlayerCount());
         }
@@ -964,16 +964,15 @@ namespace ClimbInfoTracker
             // The index wraps around the number of baked scenes, so a value past the end maps back
             // into range.
             levelIndex %= SingletonAsset<MapBaker>.Instance.ScenePaths.Length;
-            string levelName = PathUtil.WithoutExtensions(PathUtil.GetFileName(SingletonAsset<MapBaker>.Instance.ScenePaths[levelIndex]));
-            return levelName;
+            return PathUtil.WithoutExtensions(PathUtil.GetFileName(SingletonAsset<MapBaker>.Instance.ScenePaths[levelIndex]));
         }
 
         private static int LevelNameToIndex(string levelName)
         {
             for (int i = 0; i < SingletonAsset<MapBaker>.Instance.ScenePaths.Length; i++)
             {
-                string levelPath = GetLevelName(i);
-                if (string.Equals(levelPath, levelName, StringComparison.OrdinalIgnoreCase))
+                string candidateLevelName = GetLevelName(i);
+                if (string.Equals(candidateLevelName, levelName, StringComparison.OrdinalIgnoreCase))
                 {
                     return i;
                 }

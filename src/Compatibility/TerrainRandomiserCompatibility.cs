@@ -207,14 +207,14 @@ internal static class TerrainRandomiserCompatibility
 		}
 
 		var json = JsonConvert.SerializeObject(mapSettings);
-		var tfaMapSettings = JsonConvert.DeserializeObject<TerrainRandomiser.MapSettings>(json);
-		if (tfaMapSettings == null)
+		var terrainRandomiserMapSettings = JsonConvert.DeserializeObject<TerrainRandomiser.MapSettings>(json);
+		if (terrainRandomiserMapSettings == null)
 		{
 			Plugin.Logger.LogError("Failed to convert local map settings to TerrainRandomiser map settings.");
 			return false;
 		}
 
-		pluginInstance.mapSettings = tfaMapSettings;
+		pluginInstance.mapSettings = terrainRandomiserMapSettings;
 		return true;
 	}
 
