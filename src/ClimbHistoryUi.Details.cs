@@ -379,7 +379,7 @@ internal static partial class ClimbHistoryUi
         _rowsScrollRect.StopMovement();
         _rowsContent.anchoredPosition = new Vector2(
             _rowsContent.anchoredPosition.x,
-            Mathf.Clamp(offset, 0f, maximumOffset));
+            Mathf.Clamp(offset, minimumOffset, maximumOffset));
         // Scroll position is restored even while the history page is hidden, but focus is only set
         // when it is the visible, uncovered page.
         if (_historyPage == null || !_historyPage.gameObject.activeInHierarchy ||
@@ -585,7 +585,7 @@ internal static partial class ClimbHistoryUi
         // summarized as a count with the first and last entries.
         if (record.PLLMapSeed == null && !record.TrueFinalAscentEnabled)
             return JoinFields(routeFields);
-        var routeText = routeFields.Count switch
+        return routeFields.Count switch
         {
             0 => "",
             1 => ClimbLocalization.Format(ClimbText.RouteSummarySingle, 1, routeFields[0]),
@@ -595,7 +595,6 @@ internal static partial class ClimbHistoryUi
                 routeFields[0],
                 routeFields[^1])
         };
-        return routeText;
     }
 
     /// <summary>

@@ -79,7 +79,7 @@ namespace ClimbInfoTracker
 
         private static void AggregateFellowPlayers()
         {
-            var map = new Dictionary<string, FellowSummary>(StringComparer.Ordinal);
+            var summariesByKey = new Dictionary<string, FellowSummary>(StringComparer.Ordinal);
             var countedInRun = new HashSet<string>(StringComparer.Ordinal);
             foreach (var record in Plugin.History.GetRecords())
             {
@@ -91,7 +91,7 @@ namespace ClimbInfoTracker
                     // The key is platform plus user ID. The same user ID on two platforms stays as
                     // two separate fellows.
                     var key = query.Platform + ":" + query.UserId;
-                    if (!map.TryGetValue(key, out var summary))
+                    if (!summariesByKey.TryGetValue(key, out var summary))
                     {
                         summary = new FellowSummary
                         {
@@ -99,7 +99,7 @@ namespace ClimbInfoTracker
                             UserId = query.UserId,
                             DisplayPlatform = query.DisplayPlatform,
                         };
-                        map.Add(key, summary);
+                        summariesByKey.Add(key, summary);
                     }
                     // Count is the number of runs, not sightings. A player listed twice in one run
                     // adds one, because countedInRun is cleared for each record.
@@ -123,7 +123,7 @@ namespace ClimbInfoTracker
                 }
             }
             FellowSummaries.Clear();
-            FellowSummaries.AddRange(map.Values);
+            FellowSummaries.AddRange(summariesByKey.Values);
         }
 
         private static bool FellowTextMatches(string text, string search)
@@ -221,8 +221,8 @@ namespace ClimbInfoTracker
             if (alias != null) text.text += "\n" + ClimbLocalization.Format(ClimbText.HistoricalNameMatch, alias);
             // minWidth 0 lets long names wrap instead of pushing the action buttons out of the
             // row. The fixed minHeight keeps three-line rows even.
-            var textSize = text.gameObject.AddComponent<LayoutElement>();
-            textSize.minWidth = 0f; textSize.flexibleWidth = 1f; textSize.minHeight = 84f;
+            var textLayout = text.gameObject.AddComponent<LayoutElement>();
+            textLayout.minWidth = 0f; textLayout.flexibleWidth = 1f; textLayout.minHeight = 84f;
             var detailsButton = CreateFellowRowAction(rect, "PlayerDetails",
                 ClimbLocalization.Get(ClimbText.PlayerDetails), () =>
                 {
@@ -249,17 +249,17 @@ namespace ClimbInfoTracker
             var button = CreateFilterButton(rect, name, Vector2.zero, 112f, onClick);
             SetFilterButtonText(button, label);
             FitFilterButtonWidth(button);
-            var width = button.GameObject.GetComponent<LayoutElement>() ??
+            var layoutElement = button.GameObject.GetComponent<LayoutElement>() ??
                 button.GameObject.AddComponent<LayoutElement>();
             // Pin the button to its fitted width so the layout group neither shrinks nor stretches
             // it.
-            width.minWidth = width.preferredWidth = button.RectTransform.sizeDelta.x;
-            width.minHeight = width.preferredHeight = RowActionHeight;
-            width.flexibleWidth = width.flexibleHeight = 0f;
+            layoutElement.minWidth = layoutElement.preferredWidth = button.RectTransform.sizeDelta.x;
+            layoutElement.minHeight = layoutElement.preferredHeight = RowActionHeight;
+            layoutElement.flexibleWidth = layoutElement.flexibleHeight = 0f;
             // Selecting a row button scrolls its row into view, for controller navigation.
-            var select = button.GameObject.AddComponent<ClimbHistoryScrollSelection>();
-            select.Scroll = _fellowScroll;
-            select.Row = rect;
+            var scrollSelection = button.GameObject.AddComponent<ClimbHistoryScrollSelection>();
+            scrollSelection.Scroll = _fellowScroll;
+            scrollSelection.Row = rect;
             return button;
         }
 
@@ -359,8 +359,8 @@ namespace ClimbInfoTracker
             Selectable target;
             // The one-shot search-focus request wins over the saved focus and is cleared after
             // selecting.
-            var focusPlayers = _fellowFocusSearch ? FellowFocus.Search : _fellowBrowse?.Focus ?? FellowFocus.Search;
-            switch (focusPlayers)
+            var focus = _fellowFocusSearch ? FellowFocus.Search : _fellowBrowse?.Focus ?? FellowFocus.Search;
+            switch (focus)
             {
                 case FellowFocus.Sort: target = _fellowSortDropdown; break;
                 case FellowFocus.Back: target = _fellowBackButton?.Button; break;

@@ -51,7 +51,7 @@ namespace ClimbInfoTracker
                 : null;
             // The bulk-delete button is anchored to the bottom-right corner of the panel, unlike
             // the other toolbar controls. LayoutFilterButtons does not move it.
-            _bulkDeleteButton = CreateFilterButton(panel, "DeleteFiltered", new Vector2(-80f, RowActionFontSize), 300f, OpenDeleteConfirmation);
+            _bulkDeleteButton = CreateFilterButton(panel, "DeleteFiltered", new Vector2(-80f, 20f), 300f, OpenDeleteConfirmation);
             _bulkDeleteButton.RectTransform.anchorMin = _bulkDeleteButton.RectTransform.anchorMax = new Vector2(1f, 0f);
             _bulkDeleteButton.RectTransform.pivot = new Vector2(1f, 0f);
             _bulkDeleteButton.SetColor(new Color(0.51890004f, 0.1297f, 0.17180002f));
@@ -106,7 +106,7 @@ namespace ClimbInfoTracker
             arrow.rectTransform.anchorMin = arrow.rectTransform.anchorMax = new Vector2(1f, 0.5f);
             arrow.rectTransform.pivot = new Vector2(1f, 0.5f);
             arrow.rectTransform.anchoredPosition = new Vector2(-8f, 0f);
-            arrow.rectTransform.sizeDelta = new Vector2(16f, RowActionFontSize);
+            arrow.rectTransform.sizeDelta = new Vector2(16f, 20f);
 
             const float itemHeight = 36f;
             var template = CreateRectObject("Template", dropdownObject);
@@ -291,10 +291,10 @@ namespace ClimbInfoTracker
                 controls.Add(_fellowPlayersButton.RectTransform);
             }
 
-            // The controls are centred as one row, with gaps equal to RowActionFontSize. The total
+            // The controls are centred as one row, with gaps of 20. The total
             // is the sum of the widths plus one gap for each pair of neighbours. For example,
             // widths 200, 180 and 112 with a gap of 20 give 532, so the row starts at -266.
-            var totalWidth = controls.Sum(control => control.sizeDelta.x) + RowActionFontSize * (controls.Count - 1);
+            var totalWidth = controls.Sum(control => control.sizeDelta.x) + 20f * (controls.Count - 1);
             var x = -totalWidth / 2f;
             foreach (var control in controls)
             {
@@ -302,7 +302,7 @@ namespace ClimbInfoTracker
                 // The pivots are centred horizontally, so each control is placed at its left edge
                 // plus half its width.
                 control.anchoredPosition = new Vector2(x + width / 2f, -78f);
-                x += width + RowActionFontSize;
+                x += width + 20f;
             }
         }
 
@@ -417,7 +417,7 @@ namespace ClimbInfoTracker
             _modalPanel.gameObject.AddComponent<Image>().color = new Color(0.11f, 0.09f, 0.08f, 0.97f);
             _modalTitle = CreateText(_modalPanel, "Title", 32f, TextAlignmentOptions.Center);
             _modalTitle.richText = false;
-            ConfigureTopText(_modalTitle.rectTransform, RowActionRightPadding, -16f, -24f, -66f);
+            ConfigureTopText(_modalTitle.rectTransform, 24f, -16f, -24f, -66f);
 
             var messageViewport = CreateRectObject("MessageViewport", _modalPanel);
             messageViewport.anchorMin = Vector2.zero;
@@ -471,10 +471,10 @@ namespace ClimbInfoTracker
 
         private static void OpenDeleteConfirmation()
         {
-            var selected = Plugin.History.GetRecords().Where(MatchesFilters).Where(CanBulkDelete).ToArray();
+            var deletable = Plugin.History.GetRecords().Where(MatchesFilters).Where(CanBulkDelete).ToArray();
             // If nothing can be deleted, no dialog opens. The page is refreshed instead, so the
             // button's count and its enabled state catch up with the records as they are now.
-            if (selected.Length == 0)
+            if (deletable.Length == 0)
             {
                 RefreshPage();
                 return;
@@ -483,7 +483,7 @@ namespace ClimbInfoTracker
             // The delete dialog works on a snapshot. It stores the run ids and the filters as they
             // were when it opened, so the confirmation text and the deletion stay the same even if
             // the history or the filters change while it is open.
-            _pendingDeleteRunIds = selected.Select(record => record.RunId).ToArray();
+            _pendingDeleteRunIds = deletable.Select(record => record.RunId).ToArray();
             _pendingDeleteOutcome = _outcomeFilter;
             _pendingDeleteMap = _mapFilter;
             _pendingDeletePlayer = _playerFilter;

@@ -55,7 +55,7 @@ internal static partial class ClimbHistoryUi
 
         _detailsTitleText = CreateText(panel, "DetailsTitle", 38f, TextAlignmentOptions.Center);
         _detailsTitleText.enableAutoSizing = true;
-        _detailsTitleText.fontSizeMin = RowActionRightPadding;
+        _detailsTitleText.fontSizeMin = 24f;
         _detailsTitleText.fontSizeMax = 38f;
         _detailsTitleText.rectTransform.anchorMin = new Vector2(0.18f, 0.89f);
         _detailsTitleText.rectTransform.anchorMax = new Vector2(0.82f, 0.98f);
@@ -97,7 +97,7 @@ internal static partial class ClimbHistoryUi
         mapColumn.offsetMax = new Vector2(-18f, 0f);
         _detailsRouteTitleText = CreateDetailsColumnTitle(mapColumn, "MapRouteTitle");
         _detailsRouteScrollRect = CreateDetailsListScroll(mapColumn, "DetailsRoute", out _detailsRouteContent);
-        _detailsRouteEmptyText = CreateText(mapColumn, "MapRouteEmpty", RowActionRightPadding, TextAlignmentOptions.Center);
+        _detailsRouteEmptyText = CreateText(mapColumn, "MapRouteEmpty", 24f, TextAlignmentOptions.Center);
         _detailsRouteEmptyText.color = new Color(0.88f, 0.84f, 0.76f, 0.92f);
         ConfigureDetailsColumnBody(_detailsRouteEmptyText.rectTransform);
 
@@ -136,7 +136,7 @@ internal static partial class ClimbHistoryUi
 
     private static TextMeshProUGUI CreateDetailsColumnTitle(Transform parent, string objectName)
     {
-        var text = CreateText(parent, objectName, RowActionRightPadding, TextAlignmentOptions.Left);
+        var text = CreateText(parent, objectName, 24f, TextAlignmentOptions.Left);
         text.color = new Color(0.94f, 0.9f, 0.82f, 0.98f);
         text.rectTransform.anchorMin = new Vector2(0f, 0.88f);
         text.rectTransform.anchorMax = Vector2.one;
@@ -160,8 +160,8 @@ internal static partial class ClimbHistoryUi
     {
         var scrollGo = new GameObject(objectName + "Scroll", typeof(RectTransform), typeof(RectMask2D), typeof(ScrollRect));
         scrollGo.transform.SetParent(parent, false);
-        var scrollRect = scrollGo.GetComponent<RectTransform>();
-        ConfigureDetailsColumnBody(scrollRect);
+        var scrollRectTransform = scrollGo.GetComponent<RectTransform>();
+        ConfigureDetailsColumnBody(scrollRectTransform);
 
         var scroll = scrollGo.GetComponent<ScrollRect>();
         scroll.scrollSensitivity = 50f;
@@ -173,7 +173,7 @@ internal static partial class ClimbHistoryUi
         scroll.movementType = ScrollRect.MovementType.Clamped;
         // The scroll object is its own viewport, and its RectMask2D clips the content to the
         // column body.
-        scroll.viewport = scrollRect;
+        scroll.viewport = scrollRectTransform;
 
         var contentGo = new GameObject("Content", typeof(RectTransform), typeof(VerticalLayoutGroup), typeof(ContentSizeFitter));
         contentGo.transform.SetParent(scrollGo.transform, false);
@@ -370,8 +370,7 @@ internal static partial class ClimbHistoryUi
 
     private static void RefreshPage()
     {
-        var activeScene = SceneManager.GetActiveScene();
-        var activeSceneHandle = activeScene.handle;
+        var activeSceneHandle = SceneManager.GetActiveScene().handle;
         // Pending player-query and fellow-player navigation from an earlier scene are expired
         // before deciding what browse state to keep.
         ExpirePlayerQuery(activeSceneHandle);

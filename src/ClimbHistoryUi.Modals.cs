@@ -26,8 +26,7 @@ internal static partial class ClimbHistoryUi
 
         // Deleting locks every modal button first, so a second confirm press can't run the same
         // delete twice.
-        int deletedCount;
-        if (!Plugin.Tracker.TryDeleteRecords(_pendingDeleteRunIds, out deletedCount))
+        if (!Plugin.Tracker.TryDeleteRecords(_pendingDeleteRunIds, out _))
         {
             // When the delete fails, the same modal page switches to the failure state and no run
             // IDs are kept, so a retry can't reuse a stale list.
@@ -215,7 +214,7 @@ internal static partial class ClimbHistoryUi
         _playerProfileAvatarRect = CreateRectObject("Avatar", _playerProfilePanel);
         _playerProfileAvatarRect.anchorMin = _playerProfileAvatarRect.anchorMax = new Vector2(0f, 1f);
         _playerProfileAvatarRect.pivot = new Vector2(0f, 1f);
-        _playerProfileAvatarRect.anchoredPosition = new Vector2(RowActionRightPadding, -88f);
+        _playerProfileAvatarRect.anchoredPosition = new Vector2(24f, -88f);
         _playerProfileAvatarRect.gameObject.AddComponent<Image>().color = new Color(0.18f, 0.14f, 0.12f);
         RectTransform avatarImageRect = CreateRectObject("Image", _playerProfileAvatarRect);
         StretchToParent(avatarImageRect);
@@ -241,7 +240,7 @@ internal static partial class ClimbHistoryUi
         _playerProfileScroll.scrollSensitivity = 50f;
         _playerProfileScroll.movementType = ScrollRect.MovementType.Clamped;
         _playerProfileScroll.viewport = viewport;
-        _playerProfileBody = CreateText(viewport, "Identity", RowActionRightPadding,
+        _playerProfileBody = CreateText(viewport, "Identity", 24f,
             TextAlignmentOptions.TopLeft);
         _playerProfileBody.richText = false;
         _playerProfileBody.textWrappingMode = TextWrappingModes.Normal;
@@ -262,7 +261,7 @@ internal static partial class ClimbHistoryUi
 
     private static void OpenPlayerProfile(PlayerQuery player, bool fromFellowPlayers)
     {
-        UIPage sourcePage = fromFellowPlayers ? _fellowPlayersPage : (UIPage)_historyPage;
+        UIPage sourcePage = fromFellowPlayers ? _fellowPlayersPage : _historyPage;
         // Nothing happens while a profile is already open. Otherwise the saved source flags and
         // browse state would be overwritten by the locked values.
         if (_playerProfilePage == null || _pauseMenuHandler == null || sourcePage == null || IsPlayerProfileOpen)
@@ -299,7 +298,7 @@ internal static partial class ClimbHistoryUi
         CSteamID steamId;
         // Only players whose platform and ID map to a Steam ID get Steam lookups, callbacks and
         // the Steam buttons. Everyone else sees just the recorded names.
-        _profileSteamId = PlayerIdentityCollector.TryGetSteamId(player.Platform, player.UserId, out steamId) ? (CSteamID?)steamId : null;
+        _profileSteamId = PlayerIdentityCollector.TryGetSteamId(player.Platform, player.UserId, out steamId) ? steamId : null;
         BuildPlayerProfileButtons();
         if (_profileSteamId.HasValue && SteamProfileAvailable)
         {
@@ -362,13 +361,13 @@ internal static partial class ClimbHistoryUi
         // The old buttons are deactivated and detached right away, because Destroy only takes
         // effect at the end of the frame, and layout or navigation could otherwise still find them
         // this frame.
-        foreach (ClimbHistoryButton toolbarButton in new[] { _playerProfileCloseButton, _playerProfileSteamButton, _playerProfileFriendButton })
+        foreach (ClimbHistoryButton oldButton in new[] { _playerProfileCloseButton, _playerProfileSteamButton, _playerProfileFriendButton })
         {
-            if (toolbarButton != null)
+            if (oldButton != null)
             {
-                toolbarButton.GameObject.SetActive(false);
-                toolbarButton.RectTransform.SetParent(null, false);
-                UnityEngine.Object.Destroy(toolbarButton.GameObject);
+                oldButton.GameObject.SetActive(false);
+                oldButton.RectTransform.SetParent(null, false);
+                UnityEngine.Object.Destroy(oldButton.GameObject);
             }
         }
         _playerProfileCloseButton = CreateFilterButton(_playerProfilePanel, "Close", Vector2.zero, 112f,
@@ -380,7 +379,7 @@ internal static partial class ClimbHistoryUi
             delegate { OpenSteamProfileAction(true); });
     }
 
-    private static void ReadSteamProfile(bool avatar)
+    private static void ReadSteamProfile(bool readAvatar)
     {
         if (_profileSteamId == null || !SteamProfileAvailable)
         {
@@ -393,7 +392,7 @@ internal static partial class ClimbHistoryUi
             _profileSteamName = personaName;
         }
         _profileRelationship = SteamFriends.GetFriendRelationship(steamId);
-        if (avatar)
+        if (readAvatar)
         {
             ReadSteamProfileAvatar(SteamFriends.GetLargeFriendAvatar(steamId));
         }
@@ -447,8 +446,8 @@ internal static partial class ClimbHistoryUi
         // A missing texture gets fetched again on any persona change for this user, because the
         // first read may have come before Steam had the avatar. After that, only changes flagged
         // as avatar changes fetch it again.
-        bool avatar = _profileAvatarTexture == null || (change.m_nChangeFlags & EPersonaChange.k_EPersonaChangeAvatar) != 0;
-        ReadSteamProfile(avatar);
+        bool readAvatar = _profileAvatarTexture == null || (change.m_nChangeFlags & EPersonaChange.k_EPersonaChangeAvatar) != 0;
+        ReadSteamProfile(readAvatar);
         RefreshPlayerProfilePage();
     }
 

@@ -24,8 +24,8 @@ internal static partial class ClimbHistoryUi
         FitFilterButtonWidth(close);
         close.RectTransform.anchorMin = close.RectTransform.anchorMax = Vector2.one;
         close.RectTransform.pivot = Vector2.one;
-        close.RectTransform.anchoredPosition = new(-RowActionRightPadding, -20f);
-        ConfigureTopText(_playerProfileTitle!.rectTransform, RowActionRightPadding, -20f,
+        close.RectTransform.anchoredPosition = new(-24f, -20f);
+        ConfigureTopText(_playerProfileTitle!.rectTransform, 24f, -20f,
             -close.RectTransform.sizeDelta.x - 40f, -64f);
         FitFilterButtonWidth(_playerProfileSteamButton!);
         FitFilterButtonWidth(_playerProfileFriendButton!);
@@ -38,7 +38,7 @@ internal static partial class ClimbHistoryUi
         // for one row, and only the edge padding when there are no Steam buttons.
         var bottomPadding = steam
             ? stack ? 148f : 88f
-            : RowActionRightPadding;
+            : 24f;
         // The avatar is the smallest of 128, a quarter of the panel width and the height left
         // between header and footer. For example, 700x420 unstacked gives min(128, 175, 420 - 88 -
         // 88 = 244) = 128.
@@ -46,8 +46,8 @@ internal static partial class ClimbHistoryUi
             0f, _playerProfilePanel.sizeDelta.y - bottomPadding - 88f));
         _playerProfileAvatarRect!.sizeDelta = new(avatarSize, avatarSize);
         var body = _playerProfileScroll!.GetComponent<RectTransform>();
-        body.offsetMin = new(steam ? RowActionRightPadding + avatarSize + RowActionFontSize
-            : RowActionRightPadding, bottomPadding);
+        body.offsetMin = new(steam ? 24f + avatarSize + 20f
+            : 24f, bottomPadding);
         body.offsetMax = new(-48f, -88f);
         var scrollbar = _playerProfileScroll.verticalScrollbar!.GetComponent<RectTransform>();
         scrollbar.anchorMin = new(1f, 0f); scrollbar.anchorMax = Vector2.one;
@@ -68,7 +68,7 @@ internal static partial class ClimbHistoryUi
         var footerButtons = (ClimbHistoryButton[])[_playerProfileSteamButton!, _playerProfileFriendButton!];
         // Placement starts at the left edge of a row centred on the panel. Each button's centre is
         // the running edge plus half its width.
-        var right = -actionWidth / 2f;
+        var left = -actionWidth / 2f;
         for (var index = 0; index < footerButtons.Length; index++)
         {
             var button = footerButtons[index];
@@ -76,9 +76,9 @@ internal static partial class ClimbHistoryUi
             rect.anchorMin = rect.anchorMax = new(0.5f, 0f);
             rect.pivot = new(0.5f, 0f);
             rect.anchoredPosition = stack
-                ? new(0f, RowActionRightPadding + (1 - index) * 60f)
-                : new(right + rect.sizeDelta.x / 2f, RowActionRightPadding);
-            right += rect.sizeDelta.x + 16f;
+                ? new(0f, 24f + (1 - index) * 60f)
+                : new(left + rect.sizeDelta.x / 2f, 24f);
+            left += rect.sizeDelta.x + 16f;
         }
     }
     private static void ConfigurePlayerProfileNavigation()
