@@ -1,7 +1,6 @@
 using BepInEx.Configuration;
 using System;
 using System.Collections.Generic;
-using System.IO;
 using System.Linq;
 using TMPro;
 using UnityEngine;

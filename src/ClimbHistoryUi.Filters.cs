@@ -10,7 +10,6 @@ namespace ClimbInfoTracker
     using UnityEngine.SceneManagement;
     using UnityEngine.UI;
     using TMPro;
-    using HarmonyLib;
     using TerrainRandomiser;
     using Photon.Realtime;
     using Newtonsoft.Json;

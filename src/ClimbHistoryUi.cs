@@ -2,7 +2,6 @@
 // climb行を検索し、詳細ページを表示する軽量な完走履歴UIを扱う。
 
 
-using HarmonyLib;
 
 using Steamworks;
 

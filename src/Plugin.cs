@@ -1,21 +1,6 @@
 using BepInEx;
-using BepInEx.Configuration;
 using BepInEx.Logging;
 using HarmonyLib;
-using System;
-using System.Runtime.CompilerServices;
-using System.Runtime.ConstrainedExecution;
-using System.Security.Cryptography;
-using System.Timers;
-using UnityEngine.SceneManagement;
-using UnityEngine.UI;
-using Zorro.UI;
-using PLL.Library;
-using TerrainRandomiser;
-using BepInEx.Bootstrap;
-using ClimbInfoTracker.Compatibility;
-using Photon.Pun;
-using Zorro.Core;
 
 namespace ClimbInfoTracker;
 

@@ -1,5 +1,4 @@
 using BepInEx.Bootstrap;
-using Newtonsoft.Json;
 using PLL.Library;
 using System;
 using System.Collections.Generic;
